@@ -1,0 +1,12 @@
+namespace WorldWatch.Settings;
+
+public static class HostControlCommands
+{
+    /// <summary>
+    /// Host and clients must use this exact pipe name and these command strings.
+    /// </summary>
+    public const string PipeName = "WorldWatch.WallpaperHost.Control";
+    public const string Shutdown = "shutdown";
+    public const string Reload = "reload";
+    public const string Ping = "ping";
+}

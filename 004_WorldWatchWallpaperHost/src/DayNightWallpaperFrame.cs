@@ -1,0 +1,16 @@
+using System.Drawing.Imaging;
+using System.Security.Cryptography;
+using WorldWatch.Data;
+using WorldWatch.Diagnostics;
+using WorldWatch.Settings;
+
+namespace WorldWatch.WallpaperHost;
+
+/// <summary>
+/// Value equality covers all four members; DateTime comparison ignores Kind.
+/// </summary>
+internal sealed record DayNightWallpaperFrame(
+    string OutputPath,
+    DateTime UtcMinute,
+    string ReferenceTimesText,
+    DayNightWallpaperDrawLayout DrawLayout);
