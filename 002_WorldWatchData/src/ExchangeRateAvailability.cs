@@ -7,5 +7,6 @@ public enum ExchangeRateAvailability
     /// </summary>
     Unknown = 0,
     Available = 1,
-    Unavailable = 2
+    Unavailable = 2,
+    Stale = 3
 }

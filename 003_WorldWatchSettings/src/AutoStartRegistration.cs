@@ -12,7 +12,7 @@ public static class AutoStartRegistration
     private const string RunKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
     private const string EntryName = "WorldWatchWallpaper";
 
-    public static void SetEnabled(bool enabled, string hostExecutablePath)
+    public static void SetEnabled(bool enabled, string hostExecutablePath = "")
     {
         // CreateSubKey covers a profile where the key is absent.
         using var runKey = Registry.CurrentUser.OpenSubKey(RunKeyPath, true) ?? Registry.CurrentUser.CreateSubKey(RunKeyPath, true);

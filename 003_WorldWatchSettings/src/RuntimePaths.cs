@@ -32,6 +32,7 @@ public static class RuntimePaths
     /// </summary>
     public static string ResolveContentPath(string configuredPath)
     {
+        configuredPath = configuredPath.Replace('\\', Path.DirectorySeparatorChar);
         if (Path.IsPathRooted(configuredPath))
         {
             return configuredPath;
