@@ -355,7 +355,7 @@ public sealed partial class MainWindow : Window
             // Uses no cancellation token, so a fetch runs to completion even if the window closes.
             // On failure the snapshot is replaced by an Unavailable one that carries the message.
             var snapshot = await _exchangeRateProvider.GetLatestAsync(new ExchangeRateRequest(
-                PreferredLanguage: language), CancellationToken.None);
+                Language: language), CancellationToken.None);
             ViewModel.SetExchangeRateSnapshot(snapshot);
         }
         catch (Exception ex)

@@ -33,7 +33,7 @@ public sealed record DangerCountrySnapshot(
     string? ErrorMessage = null,
     DangerCountrySnapshot? PreviousSnapshot = null)
 {
-    private const string DefaultSourceUrl = "https://www.ezairyu.mofa.go.jp/opendata/area/00.xml";
+    internal const string DefaultSourceUrl = "https://www.ezairyu.mofa.go.jp/opendata/area/00.xml";
 
     /// <summary>
     /// Availability follows entry count, not IsSuccess: a failed snapshot with fallback entries is
