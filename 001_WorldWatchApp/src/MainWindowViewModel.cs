@@ -80,7 +80,7 @@ namespace WorldWatch.App
         /// Written only by SetLicenseState and never raised by itself; the license panel texts read
         /// it when they are refreshed.
         /// </summary>
-        private LicenseRuntimeMode _licenseRuntimeMode = LicenseRuntimeMode.Trial;
+        private LicenseRuntimeMode _licenseRuntimeMode = LicenseRuntimeMode.TrialActive;
         /// <summary>
         /// When true, IsFullMode is false, which disables the Clock and RiskMap sections, placement
         /// editing, drag moves, and every window in the preview.
@@ -1051,7 +1051,7 @@ namespace WorldWatch.App
             var statusText = _licenseRuntimeMode switch
             {
                 LicenseRuntimeMode.Activated => Text.LicenseStatusActivated,
-                LicenseRuntimeMode.Expired => Text.LicenseStatusExpired,
+                LicenseRuntimeMode.TrialExpiredLimited => Text.LicenseStatusExpired,
                 _ => Text.LicenseStatusTrial,
             };
 
@@ -1060,7 +1060,7 @@ namespace WorldWatch.App
             var helperText = _licenseRuntimeMode switch
             {
                 LicenseRuntimeMode.Activated => string.Empty,
-                LicenseRuntimeMode.Expired => Text.LicenseExpiredHelper,
+                LicenseRuntimeMode.TrialExpiredLimited => Text.LicenseExpiredHelper,
                 _ => string.Empty,
             };
             // Explicit names route the change events to the public properties; visibility is
@@ -1250,19 +1250,19 @@ namespace WorldWatch.App
             var statusLabelJapanese = snapshot.Mode switch
             {
                 LicenseRuntimeMode.Activated => "認証済み",
-                LicenseRuntimeMode.Expired => "試用期限切れ",
+                LicenseRuntimeMode.TrialExpiredLimited => "試用期限切れ",
                 _ => "試用中です",
             };
             var statusLabelEnglish = snapshot.Mode switch
             {
                 LicenseRuntimeMode.Activated => "Activated",
-                LicenseRuntimeMode.Expired => "Trial expired",
+                LicenseRuntimeMode.TrialExpiredLimited => "Trial expired",
                 _ => "Trial in progress",
             };
             var statusLabel = isJapanese ? statusLabelJapanese : statusLabelEnglish;
 
             // Remaining time is reported only in Trial mode; Activated and Expired show "-".
-            var remainingDetail = snapshot.Mode == LicenseRuntimeMode.Trial
+            var remainingDetail = snapshot.Mode == LicenseRuntimeMode.TrialActive
                 ? (isJapanese ? FormatRemainingDetailJapanese(snapshot.RemainingSeconds) : FormatRemainingDetailEnglish(snapshot.RemainingSeconds))
                 : "-";
 
