@@ -1,0 +1,109 @@
+using System.Drawing;
+
+namespace WorldWatch.Settings;
+
+/// <summary>
+/// Pixel margins of the outer canvas that windows keep clear of, e.g. the taskbar band.
+/// </summary>
+public readonly record struct OverlaySafeMargins(int Left, int Top, int Right, int Bottom)
+{
+    /// <summary>
+    /// Margins around a work area given as fractions of the outer size; negative results count as
+    /// 0.
+    /// </summary>
+    public static OverlaySafeMargins FromWorkAreaRatios(int outerWidth, int outerHeight, double left, double top, double width, double height)
+    {
+        throw new NotImplementedException();
+    }
+}
+
+/// <summary>
+/// Everything the layout of the four overlay windows depends on. The placement margins frame the
+/// floating windows' anchors; the work-area margins frame the clock bar.
+/// </summary>
+public sealed record OverlayWindowLayoutRequest(
+    Size OuterSize,
+    string Language,
+    DateTime UtcNow,
+    IReadOnlyList<ClockCityDefinition> Cities,
+    bool ShowClockSummaryWindow,
+    bool ShowClockCityWindows,
+    string WindowSizeMode,
+    bool ShowRiskWindow,
+    bool ShowFxWindow,
+    MofaRiskData RiskData,
+    WindowAnchorPosition ClockAnchor,
+    WindowAnchorPosition ClockBarAnchor,
+    WindowAnchorPosition RiskAnchor,
+    WindowAnchorPosition FxAnchor,
+    bool FullHdCompactLayout,
+    int PlacementTopMargin,
+    int PlacementBottomMargin,
+    int PlacementLeftMargin,
+    int PlacementRightMargin,
+    int WorkAreaTopMargin,
+    int WorkAreaBottomMargin,
+    int WorkAreaLeftMargin,
+    int WorkAreaRightMargin,
+    float UiScale);
+
+/// <summary>
+/// Preferred rectangles are where the anchors alone put the windows; resolved rectangles are where
+/// they end up after avoiding the clock bar and each other. A window that is not shown has empty
+/// rectangles.
+/// </summary>
+public sealed record OverlayWindowLayoutResult(
+    Rectangle ResolvedClockRect,
+    Rectangle ResolvedClockBarRect,
+    Rectangle ResolvedRiskRect,
+    Rectangle ResolvedFxRect,
+    Rectangle PreferredClockRect,
+    Rectangle PreferredClockBarRect,
+    Rectangle PreferredRiskRect,
+    Rectangle PreferredFxRect,
+    IReadOnlyList<OverlayClockSummaryEntry> ClockEntries,
+    OverlayRiskPanelLayout? RiskLayout,
+    IReadOnlyList<OverlayRiskGroup> RiskGroups,
+    string RiskTitleText,
+    string RiskUpdatedText);
+
+/// <summary>
+/// Fonts, spacings and measured groups of the travel-risk panel. Offsets are relative to the panel
+/// rectangle; fonts are in pixels.
+/// </summary>
+public sealed record OverlayRiskPanelLayout(
+    float TitleFontSize,
+    float MetaFontSize,
+    float GroupFontSize,
+    float GroupNoteFontSize,
+    float BodyFontSize,
+    int MetaRightInset,
+    float MetaStartRatio,
+    int InnerPadding,
+    float DividerTopSpacing,
+    float DividerBottomSpacing,
+    int ContentTop,
+    int ContentLeft,
+    int ContentRight,
+    int HeaderTopPadding,
+    int HeaderMinGap,
+    float DividerInset,
+    int CornerRadius,
+    float BorderWidth,
+    int InnerInset,
+    float InnerBorderWidth,
+    int SectionHorizontalInset,
+    int SectionInnerPadding,
+    int SectionTopPadding,
+    int SectionHeaderGap,
+    int SectionBottomPadding,
+    int SectionGap,
+    float SectionRadius,
+    float SectionBorderWidth,
+    int ColumnGap,
+    int RowHeight,
+    int CountryMarkerSize,
+    float CountryTextOffsetX,
+    float CountryTrailingSafetyPadding,
+    int GroupNoteGap,
+    IReadOnlyList<OverlayRiskGroupLayout> Groups);
