@@ -155,7 +155,7 @@ public static class ClockBarLayoutMetricsResolver
         return Math.Max(3, (int)Math.Round(innerHeight * 0.08f));
     }
 
-    private static float NormalizeUiScale(float uiScale)
+    internal static float NormalizeUiScale(float uiScale)
     {
         // NaN or infinite scale is treated as 1 because Math.Clamp would pass NaN through.
         if (float.IsNaN(uiScale) || float.IsInfinity(uiScale))
@@ -166,13 +166,13 @@ public static class ClockBarLayoutMetricsResolver
         return Math.Clamp(uiScale, 0.55f, 2.5f);
     }
 
-    private static int ScaleInt(int value, float scale, int minimum)
+    internal static int ScaleInt(int value, float scale, int minimum)
     {
         // Rounded to the nearest pixel, e.g. 22 at 1.25 is 27.5, which rounds to even, giving 28.
         return Math.Max(minimum, (int)Math.Round(value * scale));
     }
 
-    private static float ScaleFloat(float value, float scale, float minimum)
+    internal static float ScaleFloat(float value, float scale, float minimum)
     {
         return Math.Max(minimum, value * scale);
     }

@@ -8,18 +8,31 @@ namespace WorldWatch.Settings;
 public readonly record struct OverlaySafeMargins(int Left, int Top, int Right, int Bottom)
 {
     /// <summary>
-    /// Margins around a work area given as fractions of the outer size; negative results count as
-    /// 0.
+    /// Margins around a work area given as fractions of the outer size; ratios are clamped to
+    /// 0..1 and no margin is negative. Example: 3840x2160 with top 0 and height 0.95 gives bottom
+    /// 108.
     /// </summary>
     public static OverlaySafeMargins FromWorkAreaRatios(int outerWidth, int outerHeight, double left, double top, double width, double height)
     {
-        throw new NotImplementedException();
+        var safeWidth = Math.Max(1, outerWidth);
+        var safeHeight = Math.Max(1, outerHeight);
+        var leftRatio = Math.Clamp(left, 0d, 1d);
+        var topRatio = Math.Clamp(top, 0d, 1d);
+        var rightRatio = Math.Clamp(leftRatio + Math.Clamp(width, 0d, 1d), 0d, 1d);
+        var bottomRatio = Math.Clamp(topRatio + Math.Clamp(height, 0d, 1d), 0d, 1d);
+
+        return new OverlaySafeMargins(
+            (int)Math.Round(leftRatio * safeWidth),
+            (int)Math.Round(topRatio * safeHeight),
+            Math.Max(0, safeWidth - (int)Math.Round(rightRatio * safeWidth)),
+            Math.Max(0, safeHeight - (int)Math.Round(bottomRatio * safeHeight)));
     }
 }
 
 /// <summary>
 /// Everything the layout of the four overlay windows depends on. The placement margins frame the
-/// floating windows' anchors; the work-area margins frame the clock bar.
+/// floating windows' anchors; the work-area margins frame the clock bar. FullHdCompactLayout
+/// selects the compact frame and FX metrics the composer uses on full-HD canvases.
 /// </summary>
 public sealed record OverlayWindowLayoutRequest(
     Size OuterSize,
@@ -50,7 +63,7 @@ public sealed record OverlayWindowLayoutRequest(
 /// <summary>
 /// Preferred rectangles are where the anchors alone put the windows; resolved rectangles are where
 /// they end up after avoiding the clock bar and each other. A window that is not shown has empty
-/// rectangles.
+/// rectangles, and the risk layout is null when the risk window is not shown.
 /// </summary>
 public sealed record OverlayWindowLayoutResult(
     Rectangle ResolvedClockRect,
@@ -68,8 +81,8 @@ public sealed record OverlayWindowLayoutResult(
     string RiskUpdatedText);
 
 /// <summary>
-/// Fonts, spacings and measured groups of the travel-risk panel. Offsets are relative to the panel
-/// rectangle; fonts are in pixels.
+/// Fonts, spacings and measured groups of the travel-risk panel. Offsets (ContentTop, ContentLeft,
+/// ContentRight) are relative to the panel rectangle; fonts are in pixels.
 /// </summary>
 public sealed record OverlayRiskPanelLayout(
     float TitleFontSize,
