@@ -8,9 +8,10 @@ public static class MofaRiskDataMapper
 {
     /// <summary>
     /// One country per country code (or name, where the code is blank), in first-seen order, at
-    /// the highest level any of its entries has. The update time is shown in Japan time (UTC+9),
-    /// e.g. "2026/12/18 09:30". Null when the snapshot holds no country, so the caller falls back
-    /// to sample data.
+    /// the highest level any of its entries has. The advisory data names countries in Japanese
+    /// only, so that name serves as the English name too. The update time is shown in Japan time
+    /// (UTC+9), e.g. "2026/12/18 09:30". Null when the snapshot holds no country, so the caller
+    /// falls back to sample data.
     /// </summary>
     public static MofaRiskData? FromSnapshot(DangerCountrySnapshot? snapshot)
     {
@@ -36,7 +37,7 @@ public static class MofaRiskDataMapper
             }
 
             indexByCode[code] = countries.Count;
-            countries.Add(new MofaRiskCountry(code, ResolveEnglishName(code) ?? japaneseName, japaneseName, entry.RiskLevel));
+            countries.Add(new MofaRiskCountry(code, japaneseName, japaneseName, entry.RiskLevel));
         }
 
         return new MofaRiskData(
@@ -48,26 +49,5 @@ public static class MofaRiskDataMapper
     private static string FirstNonBlank(params string?[] values)
     {
         return values.FirstOrDefault(value => !string.IsNullOrWhiteSpace(value))?.Trim() ?? string.Empty;
-    }
-
-    /// <summary>
-    /// The advisory data names countries in Japanese only; a two-letter ISO code gives the English
-    /// name, any other code none.
-    /// </summary>
-    private static string? ResolveEnglishName(string code)
-    {
-        if (code.Length != 2 || !code.All(character => character is >= 'A' and <= 'Z' or >= 'a' and <= 'z'))
-        {
-            return null;
-        }
-
-        try
-        {
-            return new RegionInfo(code).EnglishName;
-        }
-        catch (ArgumentException)
-        {
-            return null;
-        }
     }
 }

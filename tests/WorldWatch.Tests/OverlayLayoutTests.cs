@@ -177,20 +177,19 @@ public sealed class OverlayLayoutTests
         var snapshot = DangerCountrySnapshot.Available(
             new[]
             {
-                Entry("SY", "シリア", 3),
-                Entry("FR", "フランス", 1),
-                Entry("SY", "シリア", 4),
-                Entry("FR", "フランス", 2),
-                Entry("SY", "シリア", 2)
+                Entry("0963", "シリア", 3),
+                Entry("0033", "フランス", 1),
+                Entry("0963", "シリア", 4),
+                Entry("0033", "フランス", 2),
+                Entry("0963", "シリア", 2)
             },
             new DateTimeOffset(2026, 12, 18, 0, 30, 0, TimeSpan.Zero));
 
         var data = MofaRiskDataMapper.FromSnapshot(snapshot);
 
         Assert.NotNull(data);
-        Assert.Equal(new[] { ("SY", 4), ("FR", 2) }, data!.Countries.Select(country => (country.CountryCode, country.MaxRiskLevel)));
-        Assert.Equal("シリア", data.CountriesByCode["sy"].JapaneseName);
-        Assert.Equal("France", data.CountriesByCode["FR"].EnglishName);
+        Assert.Equal(new[] { ("0963", 4), ("0033", 2) }, data!.Countries.Select(country => (country.CountryCode, country.MaxRiskLevel)));
+        Assert.Equal("シリア", data.CountriesByCode["0963"].JapaneseName);
         Assert.Equal("2026/12/18 09:30", data.UpdatedAtDisplay);
         Assert.Null(MofaRiskDataMapper.FromSnapshot(DangerCountrySnapshot.Unknown()));
     }
