@@ -1,5 +1,3 @@
-using WorldWatch.Data.Geometry;
-using WorldWatch.Data.Solar;
 using WorldWatch.Settings;
 
 namespace WorldWatch.WallpaperHost;
