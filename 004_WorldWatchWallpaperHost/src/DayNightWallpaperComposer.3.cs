@@ -94,8 +94,8 @@ internal static partial class DayNightWallpaperComposer
                 containerWidth,
                 Math.Max(resolvedTimeRowHeight, naturalTimeHeight));
 
-            var cityPoint = ResolveClockBarTextTopLeft(graphics, cityText, cityFont, rowRect, offsetY: 0f);
-            var timePoint = ResolveClockBarTextTopLeft(graphics, timeText, timeFont, secondRowRect, offsetY: 0f);
+            var cityPoint = ResolveClockBarTextTopLeft(graphics, cityText, cityFont, rowRect, nudgeY: 0f);
+            var timePoint = ResolveClockBarTextTopLeft(graphics, timeText, timeFont, secondRowRect, nudgeY: 0f);
 
             DrawShadowedText(
                 graphics,
@@ -363,20 +363,20 @@ internal static partial class DayNightWallpaperComposer
                 OverlayPanelBaseInnerBorderColor,
                 OverlayPanelRiskAccentColor),
             metaRightInset: riskLayout.MetaRightInset,
-            metaTextColor: OverlayPanelMutedMetaTextColor,
-            metaStartRatio: riskLayout.MetaStartRatio,
-            sideInset: riskLayout.InnerPadding,
+            metaTextColorOverride: OverlayPanelMutedMetaTextColor,
+            metaStartRatioOverride: riskLayout.MetaStartRatio,
+            innerPadding: riskLayout.InnerPadding,
             dividerTopSpacing: riskLayout.DividerTopSpacing,
             dividerBottomSpacing: riskLayout.DividerBottomSpacing,
             contentTopOverride: bubbleRect.Top + riskLayout.ContentTop,
-            headerTopPadding: riskLayout.HeaderTopPadding,
-            headerBottomExtra: 12,
-            minimumHeaderGap: riskLayout.HeaderMinGap,
+            topPadding: riskLayout.HeaderTopPadding,
+            bottomPadding: 12,
+            headerMinGap: riskLayout.HeaderMinGap,
             dividerInset: riskLayout.DividerInset,
             cornerRadius: riskLayout.CornerRadius,
             borderWidth: riskLayout.BorderWidth,
-            innerFrameInset: riskLayout.InnerInset,
-            innerFrameBorderWidth: riskLayout.InnerBorderWidth);
+            innerInset: riskLayout.InnerInset,
+            innerBorderWidth: riskLayout.InnerBorderWidth);
 
         using var countryBrush = new SolidBrush(OverlayPanelBodyTextColor);
         using var shadowBrush = new SolidBrush(OverlayPanelShadowColor);

@@ -619,7 +619,7 @@ internal static partial class DayNightWallpaperComposer
 
     private static string[] SplitTextBlockLines(string text)
     {
-        return text.Replace("\r\n", "\n", StringComparison.Ordinal).Split('\n');
+        return text.Replace("\r\n", "\n").Split('\n');
     }
 
     private static int MeasureRiskTextHeight(Graphics graphics, string text, Font font)
@@ -657,10 +657,10 @@ internal static partial class DayNightWallpaperComposer
     {
         float x = layoutRect.Left + ((layoutRect.Width - MeasureTextWidth(graphics, text, font)) / 2f);
         int lineHeight = MeasureTextHeight(graphics, text, font);
-        float extraHeight = MathF.Max(0f, layoutRect.Height - lineHeight);
+        float extraHeight = Math.Max(0f, layoutRect.Height - lineHeight);
         // The ratio is clamped to 0..1. 0 places the text at the top, 1 at the bottom and 0.5
         // centres it.
-        float alignment = MathF.Max(0f, MathF.Min(1f, verticalAlignmentRatio));
+        float alignment = Math.Max(0f, Math.Min(1f, verticalAlignmentRatio));
         float y = layoutRect.Top + (extraHeight * alignment);
         DrawShadowedText(graphics, text, font, textBrush, shadowBrush, x, y);
     }
@@ -673,7 +673,7 @@ internal static partial class DayNightWallpaperComposer
         // Measuring against the rect width applies the same wrapping the draw will use, so the
         // vertical centring fits the wrapped height.
         SizeF textSize = graphics.MeasureString(text, font, new SizeF(layoutRect.Width, float.MaxValue), format);
-        float y = layoutRect.Y + MathF.Max(0f, (layoutRect.Height - textSize.Height) / 2f);
+        float y = layoutRect.Y + Math.Max(0f, (layoutRect.Height - textSize.Height) / 2f);
         RectangleF centeredRect = new RectangleF(layoutRect.X, y, layoutRect.Width, textSize.Height);
         RectangleF shadowRect = new RectangleF(centeredRect.X, centeredRect.Y + 2f, centeredRect.Width, centeredRect.Height);
         // The shadow is drawn 2 pixels lower and first, so the text ends up on top of it.
@@ -685,7 +685,7 @@ internal static partial class DayNightWallpaperComposer
     {
         float x = layoutRect.Left + ((layoutRect.Width - MeasureTextWidth(graphics, text, font)) / 2f);
         int lineHeight = MeasureTextHeight(graphics, text, font);
-        float y = layoutRect.Top + MathF.Max(0f, (layoutRect.Height - lineHeight) / 2f);
+        float y = layoutRect.Top + Math.Max(0f, (layoutRect.Height - lineHeight) / 2f);
         DrawShadowedText(graphics, text, font, textBrush, shadowBrush, x, y);
     }
 
