@@ -469,7 +469,7 @@ internal static partial class DayNightWallpaperComposer
         {
             // When the meta sits below the title, the header height is the title, the gap and the
             // meta block stacked.
-            return (int)Math.Ceiling(titleHeight + headerLineGap + MeasureTextBlockHeight(graphics, metaText, metaFont));
+            return (int)Math.Ceiling((double)titleHeight + headerLineGap + MeasureTextBlockHeight(graphics, metaText, metaFont));
         }
 
         return (int)Math.Ceiling(Math.Max(titleHeight, string.IsNullOrWhiteSpace(metaText) ? 0f : (float)MeasureTextBlockHeight(graphics, metaText, metaFont)));
