@@ -139,7 +139,6 @@ internal static partial class DayNightWallpaperComposer
     {
         var roundedUtc = RoundRenderTimestamp(utcNow);
         var language = settings.Language;
-        var isJapanese = string.Equals(language, "ja", StringComparison.OrdinalIgnoreCase);
         var windowSizeMode = AppSettings.NormalizeWindowSizeMode(settings.ClockCityWindowSizeMode);
         var cities = ClockCityCatalog.ResolveEnabledCities(settings.ClockCities);
         var showClockSummaryWindow = !limitedMode && settings.ShowClockSummaryWindow;
@@ -165,9 +164,7 @@ internal static partial class DayNightWallpaperComposer
 
         // The layout gets empty risk data rather than none, so a missing feed shows no panel
         // instead of sample countries.
-        var layoutRiskData = riskData is null
-            ? new MofaRiskData([], new Dictionary<string, MofaRiskCountry>(), string.Empty)
-            : riskData with { UpdatedAtDisplay = NormalizeRiskUpdatedDisplay(riskData.UpdatedAtDisplay, isJapanese) };
+        var layoutRiskData = riskData ?? new MofaRiskData([], new Dictionary<string, MofaRiskCountry>(), string.Empty);
         var overlayUiScale = Math.Clamp(Math.Min(renderSize.Width / 1920f, renderSize.Height / 1080f), 0.55f, 2.5f);
         var placementSafeMargins = OverlayWindowLayoutResolver.ResolveFloatingSafeMargins(safeMargins);
         var layout = OverlayWindowLayoutResolver.Resolve(new OverlayWindowLayoutRequest(

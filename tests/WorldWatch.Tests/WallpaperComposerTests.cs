@@ -56,10 +56,10 @@ public sealed class WallpaperComposerTests : IDisposable
     }
 
     [Fact]
-    public void FxPanelIsDrawnOverTheMapAndLimitedModeDrawsNoWindow()
+    public async Task FxPanelIsDrawnOverTheMapAndLimitedModeDrawsNoWindow()
     {
         var settings = new AppSettings { Language = "en", ShowFxPanel = true };
-        var rates = new DummyExchangeRateProvider().GetLatestAsync(new ExchangeRateRequest("en")).Result;
+        var rates = await new DummyExchangeRateProvider().GetLatestAsync(new ExchangeRateRequest("en"));
         var limited = Compose(settings, rates, out var background, limitedMode: true);
         var frame = Compose(settings, rates, out var pixels);
 
@@ -115,8 +115,9 @@ public sealed class WallpaperComposerTests : IDisposable
         Assert.True(bar.DrawLayout.ClockRect.IsEmpty);
         Assert.True(CountChangedPixels(summary.DrawLayout.ClockRect, summaryPixels, background) > 0);
         Assert.True(CountChangedPixels(bar.DrawLayout.ClockBarRect, barPixels, background) > 0);
-        Assert.Equal(0, CountChangedPixels(bar.DrawLayout.ClockBarRect, summaryPixels, background));
-        Assert.Equal(0, CountChangedPixels(summary.DrawLayout.ClockRect, barPixels, background));
+        // The two windows may overlap; only the part outside the drawn window has to stay map.
+        Assert.Equal(0, CountChangedPixels(bar.DrawLayout.ClockBarRect, summaryPixels, background, Rectangle.Inflate(summary.DrawLayout.ClockRect, 2, 2)));
+        Assert.Equal(0, CountChangedPixels(summary.DrawLayout.ClockRect, barPixels, background, Rectangle.Inflate(bar.DrawLayout.ClockBarRect, 2, 2)));
         summaryPixels.Dispose();
         barPixels.Dispose();
         background.Dispose();
@@ -133,14 +134,14 @@ public sealed class WallpaperComposerTests : IDisposable
         return frame;
     }
 
-    private static int CountChangedPixels(Rectangle rect, Bitmap pixels, Bitmap background)
+    private static int CountChangedPixels(Rectangle rect, Bitmap pixels, Bitmap background, Rectangle except = default)
     {
         var changed = 0;
         for (var y = rect.Top; y < rect.Bottom; y += 2)
         {
             for (var x = rect.Left; x < rect.Right; x += 2)
             {
-                changed += Distance(pixels.GetPixel(x, y), background.GetPixel(x, y)) > 6 ? 4 : 0;
+                changed += !except.Contains(x, y) && Distance(pixels.GetPixel(x, y), background.GetPixel(x, y)) > 6 ? 4 : 0;
             }
         }
 
