@@ -47,8 +47,8 @@ public sealed class HostControlPipeServer : IDisposable
     private async Task ProcessConnectionAsync(NamedPipeServerStream server, CancellationToken cancellationToken)
     {
         using (server)
-        using (var reader = new StreamReader(server, Encoding.UTF8, detectEncodingFromByteOrderMarks: true, bufferSize: -1, leaveOpen: true))
-        using (var writer = new StreamWriter(server, Encoding.UTF8, bufferSize: -1, leaveOpen: true) { AutoFlush = true })
+        using (var reader = new StreamReader(server, Encoding.UTF8, detectEncodingFromByteOrderMarks: true, bufferSize: 1024, leaveOpen: true))
+        using (var writer = new StreamWriter(server, Encoding.UTF8, bufferSize: 1024, leaveOpen: true) { AutoFlush = true })
         {
             var request = await reader.ReadLineAsync(cancellationToken) ?? string.Empty;
             var response = await _commandHandler(request);
