@@ -30,7 +30,7 @@ public sealed class HostControlPipeServer : IDisposable
             try
             {
                 var server = new NamedPipeServerStream("WorldWatch.WallpaperHost.Control", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-                await server.WaitForConnectionAsync(cancellationToken);
+                using (cancellationToken.Register(server.Dispose)) await server.WaitForConnectionAsync(cancellationToken);
                 _ = Task.Run(() => ProcessConnectionAsync(server, cancellationToken), cancellationToken);
             }
             catch (OperationCanceledException)
