@@ -15,10 +15,10 @@ namespace WorldWatch.Tests;
 /// The host's jobs through the real HostCoordinator, the shell stand-in and the control pipe. Each
 /// test points the local application data folder (XDG_DATA_HOME, read by Mono at every call) at a
 /// temp folder, so the settings, the generated wallpapers and the stand-in's state stay there, and
-/// points the live-data providers at a closed port on 127.0.0.1. The tests share the one control
-/// pipe name, so they run one after another.
+/// points the live-data providers at a closed port on 127.0.0.1. They run one after another with
+/// the other tests that move XDG_DATA_HOME, which also keeps the one control pipe name to one host.
 /// </summary>
-[Collection("Wallpaper host control pipe")]
+[Collection("AppDataRoot")]
 public sealed class WallpaperHostTests : IDisposable
 {
     private static readonly string[] IsolatedVariables = { "XDG_DATA_HOME", "WORLDWATCH_FX_BASE_URL", "WORLDWATCH_MOFA_SOURCE_URL" };
