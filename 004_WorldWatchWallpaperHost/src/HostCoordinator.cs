@@ -73,8 +73,8 @@ internal sealed class HostCoordinator : IDisposable
         }
 
         await LoadSettingsAsync();
-        // The tray thread goes first: under Mono the thread that first touches WinForms (here the
-        // monitors through Screen) owns its message loop, and the tray icon could not exit later.
+        // The tray thread goes first: under Mono only the first thread that uses WinForms can end
+        // its message loop later, so it must start before the monitors are read through Screen.
         _trayIconService.Start(_settings);
         _pipeServer.Start();
         var monitors = _wallpaperManager.GetMonitors();
