@@ -31,6 +31,7 @@ using WinRT.Interop;
 using WorldWatch.Diagnostics;
 using WorldWatch.Settings;
 using WorldWatch.Data;
+using SettingsViewModel = WorldWatch.App.MainWindowViewModel;
 
 namespace WorldWatch.App;
 
@@ -840,7 +841,7 @@ public sealed partial class MainWindow : Window
             // write when nothing else changed, while the host refresh still runs.
             _lastSavedSettingsFingerprint = ComputeSettingsFingerprint(_settings);
 
-            EvaluateLicenseState(refreshHostLicenseMode: false);
+            EvaluateLicenseState(updateLastSeenUtc: false);
             ApplyLicenseStateToViewModel();
 
             if (activationResult.IsSuccess)

@@ -328,8 +328,8 @@ public sealed partial class MainWindow : Window
         var viewport = ResolveClockCityMapViewport();
         // Clamping to 0.0001 keeps a zero or negative viewport size from causing a division by
         // zero in the scale.
-        var safeSourceWidth = Math.Max(0.0001d, viewport.SourceRectWidth);
-        var safeSourceHeight = Math.Max(0.0001d, viewport.SourceRectHeight);
+        var safeSourceWidth = Math.Max(0.0001d, viewport.width);
+        var safeSourceHeight = Math.Max(0.0001d, viewport.height);
         // The display scale evaluates to 1, so the visible source size and offset equal the
         // viewport's source rectangle.
         var safeDisplayScale = Math.Max(0.0001d, 1d);
@@ -340,8 +340,8 @@ public sealed partial class MainWindow : Window
         // lands at canvas X 0.
         var scaleX = ClockCityMapWidth / visibleSourceWidth;
         var scaleY = ClockCityMapHeight / visibleSourceHeight;
-        var sourceOffsetX = 0d + (viewport.SourceRectX * safeDisplayScale);
-        var sourceOffsetY = viewport.SourceRectY;
+        var sourceOffsetX = 0d + (viewport.x * safeDisplayScale);
+        var sourceOffsetY = viewport.y;
         var offsetX = -(sourceOffsetX * scaleX);
         var offsetY = -(sourceOffsetY * scaleY);
         return new ClockCityMapProjectionMetrics(scaleX, scaleY, offsetX, offsetY);

@@ -368,15 +368,6 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// A readonly record struct, so two instances with equal sizes and offsets compare equal.
-    /// </summary>
-    private readonly record struct ClockCityMapProjectionMetrics(
-        double BackgroundWidth,
-        double BackgroundHeight,
-        double OffsetX,
-        double OffsetY);
-
-    /// <summary>
     /// The decode size makes the image decode at the given pixel dimensions rather than full
     /// resolution. The Uri constructor throws on a relative path, so mapPath must be absolute.
     /// </summary>

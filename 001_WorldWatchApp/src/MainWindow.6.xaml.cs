@@ -21,7 +21,6 @@ using System.Text.Json;
 using Windows.Storage.Pickers;
 using Windows.Graphics;
 using WinRT.Interop;
-using WorldWatch.App.Resources;
 using WorldWatch.Data;
 using WorldWatch.Diagnostics;
 using WorldWatch.Settings;

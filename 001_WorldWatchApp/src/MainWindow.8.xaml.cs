@@ -99,7 +99,7 @@ public sealed partial class MainWindow : Window
     /// 現在アクティベートされているライセンスキーを表示するダイアログ。
     /// 読み取り専用表示。
     /// </summary>
-    private async Task ShowCurrentLicenseKeyAsync()
+    private async Task ShowActivatedLicenseDialogAsync()
     {
         // A null setting becomes an empty string, so the box shows its placeholder.
         var key = _settings.ActivatedLicenseKey?.Trim() ?? string.Empty;
@@ -139,7 +139,7 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// ライセンス状態デバッグ情報をダイアログで表示する。
     /// </summary>
-    private async Task ShowLicenseDebugInfoAsync()
+    private async Task ShowLicenseDebugPopupAsync()
     {
         // Null, empty or whitespace-only debug text is shown as "-" so the dialog body is never
         // blank.
@@ -171,7 +171,7 @@ public sealed partial class MainWindow : Window
     /// メッセージ付き OK ダイアログ。
     /// message が空の場合は何も表示しない。
     /// </summary>
-    private async Task ShowNotificationAsync(string message)
+    private async Task ShowMessageDialogAsync(string message)
     {
         // A null, empty or whitespace-only message returns at once, so no dialog opens and the
         // awaiting caller is not blocked.

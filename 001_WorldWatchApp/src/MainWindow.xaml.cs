@@ -124,8 +124,8 @@ public sealed partial class MainWindow : Window
 
         InitializeComponent();
         ExtendsContentIntoTitleBar = false;
-        // Activated is raised on every focus change, so OnActivated and EnsureWindowInitialized
-        // both guard on _windowInitialized to make the setup run once.
+        // Activated is raised on every focus change, so OnActivated unsubscribes itself and
+        // EnsureWindowInitialized guards on _windowInitialized to make the setup run once.
         Activated += OnActivated;
         ViewModel.PropertyChanged += OnViewModelPropertyChanged;
         _logger.Info("MainWindow constructor completed.");
@@ -186,33 +186,6 @@ public sealed partial class MainWindow : Window
         catch (Exception ex)
         {
             _logger.Warn("AppWindow restore/center skipped during initialization: " + ex.Message);
-        }
-    }
-
-    /// <summary>
-    /// This async void handler rethrows load failures, so they reach the dispatcher as unhandled
-    /// exceptions after logging. Because the flag is set synchronously before the first await,
-    /// later activations return at once and LoadAsync runs only once.
-    /// </summary>
-    private async void OnActivated(
-        object sender,
-        WindowActivatedEventArgs args)
-    {
-        if (_windowInitialized)
-        {
-            return;
-        }
-
-        EnsureWindowInitialized();
-        try
-        {
-            await LoadAsync();
-        }
-        catch (Exception ex)
-        {
-            _logger.Error("MainWindow activation load path failed.", ex);
-            App.WriteStartupFailure("MainWindow.OnActivated", ex);
-            throw;
         }
     }
 
