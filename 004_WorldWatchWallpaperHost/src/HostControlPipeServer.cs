@@ -30,7 +30,7 @@ public sealed class HostControlPipeServer : IDisposable
             try
             {
                 var server = new NamedPipeServerStream("WorldWatch.WallpaperHost.Control", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-                await server.WaitForConnectionAsync(cancellationToken);
+                using (cancellationToken.Register(server.Dispose)) await server.WaitForConnectionAsync(cancellationToken);
                 _ = Task.Run(() => ProcessConnectionAsync(server, cancellationToken), cancellationToken);
             }
             catch (OperationCanceledException)
@@ -47,8 +47,8 @@ public sealed class HostControlPipeServer : IDisposable
     private async Task ProcessConnectionAsync(NamedPipeServerStream server, CancellationToken cancellationToken)
     {
         using (server)
-        using (var reader = new StreamReader(server, Encoding.UTF8, detectEncodingFromByteOrderMarks: true, bufferSize: -1, leaveOpen: true))
-        using (var writer = new StreamWriter(server, Encoding.UTF8, bufferSize: -1, leaveOpen: true) { AutoFlush = true })
+        using (var reader = new StreamReader(server, Encoding.UTF8, detectEncodingFromByteOrderMarks: true, bufferSize: 1024, leaveOpen: true))
+        using (var writer = new StreamWriter(server, Encoding.UTF8, bufferSize: 1024, leaveOpen: true) { AutoFlush = true })
         {
             var request = await reader.ReadLineAsync(cancellationToken) ?? string.Empty;
             var response = await _commandHandler(request);
