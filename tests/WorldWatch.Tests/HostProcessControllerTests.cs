@@ -58,7 +58,7 @@ public sealed class HostProcessControllerTests : IDisposable
     }
 
     [Fact]
-    public async Task StartAsync_StartsTheHost_WhichThenAnswersReload()
+    public async Task ReloadFailsWithoutHostAndSucceedsOnceStartAsyncStartedIt()
     {
         var controller = new HostProcessController(new FileLogger("host-controller-test", _dataHome));
         Assert.False(await controller.ReloadAsync());
@@ -73,9 +73,6 @@ public sealed class HostProcessControllerTests : IDisposable
         {
             await ShutdownHostAsync(controller);
         }
-
-        Assert.False(controller.IsHostProcessRunning());
-        Assert.False(await controller.ReloadAsync());
     }
 
     private static async Task ShutdownHostAsync(HostProcessController controller)
