@@ -87,7 +87,8 @@ internal sealed class HostCoordinator : IDisposable
     }
 
     /// <summary>
-    /// Composes again every RefreshIntervalSeconds and returns once shutdown is requested.
+    /// Composes again every RefreshIntervalSeconds from the saved settings and returns once
+    /// shutdown is requested.
     /// </summary>
     public async Task RunAsync()
     {
@@ -109,6 +110,9 @@ internal sealed class HostCoordinator : IDisposable
 
             try
             {
+                // The settings App saves its routine edits without a reload command, so each frame
+                // reads the saved settings again.
+                _settings = await _settingsStore.LoadAsync();
                 await ComposeAndApplyAsync();
             }
             catch (Exception ex)

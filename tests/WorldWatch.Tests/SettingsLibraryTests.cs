@@ -2,6 +2,10 @@ using System.IO;
 using WorldWatch.Settings;
 using Xunit;
 
+// The host tests, the live data tests and the composer tests move process-wide environment
+// variables and share one control pipe name, so no two tests run at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace WorldWatch.Tests;
 
 public sealed class SettingsLibraryTests : IDisposable
