@@ -8,31 +8,12 @@ using Xunit;
 namespace WorldWatch.Tests;
 
 /// <summary>
-/// Composes real frames from the shipped placeholder maps and GeoJSON. RuntimePaths lives under
-/// LocalApplicationData, which Mono takes from XDG_DATA_HOME, so each test points it at a temp
-/// folder and puts it back afterwards.
+/// Composes real frames from the shipped placeholder maps and GeoJSON.
 /// </summary>
-[Collection("AppDataRoot")]
-public sealed class WallpaperComposerTests : IDisposable
+public sealed class WallpaperComposerTests : IsolatedAppDataTest
 {
     private static readonly Size RenderSize = new(1920, 1080);
     private static readonly DateTime UtcNow = new(2026, 6, 21, 12, 0, 30, DateTimeKind.Utc);
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "worldwatch-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly string? _previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-
-    public WallpaperComposerTests()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _folder);
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previousDataHome);
-        if (Directory.Exists(_folder))
-        {
-            Directory.Delete(_folder, true);
-        }
-    }
 
     [Fact]
     public void FrameIsWrittenAtRenderSizeWithDayWhereItIsNoon()

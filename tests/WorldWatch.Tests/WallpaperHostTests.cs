@@ -1,8 +1,6 @@
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using WorldWatch.Diagnostics;
 using WorldWatch.Settings;
@@ -12,41 +10,11 @@ using Xunit;
 namespace WorldWatch.Tests;
 
 /// <summary>
-/// The host's jobs through the real HostCoordinator, the shell stand-in and the control pipe. Each
-/// test points the local application data folder (XDG_DATA_HOME, read by Mono at every call) at a
-/// temp folder, so the settings, the generated wallpapers and the stand-in's state stay there, and
-/// points the live-data providers at a closed port on 127.0.0.1. They run one after another with
-/// the other tests that move XDG_DATA_HOME, which also keeps the one control pipe name to one host.
+/// The host's jobs through the real HostCoordinator, the shell stand-in and the control pipe.
 /// </summary>
-[Collection("AppDataRoot")]
-public sealed class WallpaperHostTests : IDisposable
+public sealed class WallpaperHostTests : IsolatedAppDataTest
 {
-    private static readonly string[] IsolatedVariables = { "XDG_DATA_HOME", "WORLDWATCH_FX_BASE_URL", "WORLDWATCH_MOFA_SOURCE_URL" };
-    private readonly Dictionary<string, string?> _savedVariables = IsolatedVariables.ToDictionary(name => name, Environment.GetEnvironmentVariable);
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "worldwatch-host-tests-" + Guid.NewGuid().ToString("N"));
     private readonly NullLogger _logger = new();
-
-    public WallpaperHostTests()
-    {
-        Directory.CreateDirectory(_root);
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var closedUrl = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_root, "data"));
-        Environment.SetEnvironmentVariable("WORLDWATCH_FX_BASE_URL", closedUrl);
-        Environment.SetEnvironmentVariable("WORLDWATCH_MOFA_SOURCE_URL", closedUrl + "/mofa.xml");
-    }
-
-    public void Dispose()
-    {
-        foreach (var variable in _savedVariables)
-        {
-            Environment.SetEnvironmentVariable(variable.Key, variable.Value);
-        }
-
-        Directory.Delete(_root, recursive: true);
-    }
 
     [Fact]
     public async Task StartOnEmptySettingsSetsFrameOnStandInMonitorAndWritesMonitorCache()
@@ -150,7 +118,7 @@ public sealed class WallpaperHostTests : IDisposable
     {
         var store = new JsonSettingsStore(RuntimePaths.SettingsFilePath);
         await store.SaveAsync(new AppSettings { WallpaperRunning = true, LaunchWallpaperAtSignIn = true });
-        var runKeyFolder = Path.Combine(_root, "home", ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", "run");
+        var runKeyFolder = Path.Combine(Root, "home", ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", "run");
         Directory.CreateDirectory(runKeyFolder);
         File.WriteAllText(Path.Combine(runKeyFolder, "values.xml"), "<values><value name=\"WorldWatchWallpaper\" type=\"string\">host.exe</value></values>");
         using var manager = new DesktopWallpaperManager();
@@ -160,7 +128,7 @@ public sealed class WallpaperHostTests : IDisposable
         manager.SetWallpaper(monitorId, "/generated/frame.png");
 
         var startInfo = new ProcessStartInfo("mono", $"\"{Path.Combine(AppContext.BaseDirectory, "WorldWatch.WallpaperHost.exe")}\" --uninstall-cleanup") { UseShellExecute = false };
-        startInfo.EnvironmentVariables["HOME"] = Path.Combine(_root, "home");
+        startInfo.EnvironmentVariables["HOME"] = Path.Combine(Root, "home");
         using (var process = Process.Start(startInfo)!)
         {
             Assert.True(process.WaitForExit(60000));

@@ -51,7 +51,7 @@ public sealed class FileLogger : IAppLogger
             try
             {
                 Directory.CreateDirectory(_logsDirectoryPath);
-                File.AppendAllText(LogFilePath, line, Encoding.UTF8);
+                File.AppendAllText(LogFilePath, line, new UTF8Encoding(false));
             }
             catch (IOException)
             {
