@@ -21,7 +21,7 @@ partial class App
         }
 
         _contentLoaded = true;
-        global::Microsoft.UI.Xaml.Application.LoadComponent(this, new global::System.Uri("ms-appx:///src/App.xaml"));
+        global::Microsoft.UI.Xaml.Application.LoadComponent(this, new global::System.Uri("ms-appx:///App.xaml"));
     }
 
     [global::System.STAThread]
