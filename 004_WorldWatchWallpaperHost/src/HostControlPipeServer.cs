@@ -29,7 +29,7 @@ public sealed class HostControlPipeServer : IDisposable
         {
             try
             {
-                var server = new NamedPipeServerStream("WorldWatch.WallpaperHost.Control", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                var server = new NamedPipeServerStream(WorldWatch.Settings.HostControlCommands.PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 using (cancellationToken.Register(server.Dispose)) await server.WaitForConnectionAsync(cancellationToken);
                 _ = Task.Run(() => ProcessConnectionAsync(server, cancellationToken), cancellationToken);
             }
