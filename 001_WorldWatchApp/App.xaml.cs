@@ -17,10 +17,6 @@ namespace WorldWatch.App;
 
 public partial class App : Application
 {
-    /// <summary>
-    /// The switch the wallpaper host's "open settings" passes when it starts this app.
-    /// </summary>
-    public const string LaunchedFromHostArgument = "--launched-from-host";
     private const string StartupTraceFileName = "settings-startup-trace.log";
     private const uint MessageBoxOkIconError = 0x00000010;
     private static readonly object StartupTraceSync = new();
@@ -41,7 +37,7 @@ public partial class App : Application
         // command line is read instead.
         var launchedFromHost = Environment.GetCommandLineArgs()
             .Skip(1)
-            .Any(arg => string.Equals(arg, LaunchedFromHostArgument, StringComparison.OrdinalIgnoreCase));
+            .Any(arg => string.Equals(arg, HostControlCommands.LaunchedFromHostArgument, StringComparison.OrdinalIgnoreCase));
         WriteStartupTrace("APP_ON_LAUNCHED", $"launchedFromHost={launchedFromHost}");
         try
         {

@@ -9,4 +9,9 @@ public static class HostControlCommands
     public const string Shutdown = "shutdown";
     public const string Reload = "reload";
     public const string Ping = "ping";
+
+    /// <summary>
+    /// Command-line switch the host's "open settings" passes when it starts the settings App.
+    /// </summary>
+    public const string LaunchedFromHostArgument = "--launched-from-host";
 }

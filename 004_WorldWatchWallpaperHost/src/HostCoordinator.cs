@@ -16,11 +16,6 @@ namespace WorldWatch.WallpaperHost;
 /// </summary>
 internal sealed class HostCoordinator : IDisposable
 {
-    /// <summary>
-    /// Passed to the settings App so it knows the host launched it and closes when the host ends.
-    /// </summary>
-    public const string LaunchedFromHostArgument = "--launched-from-host";
-
     private const string SettingsAppExecutableName = "WorldWatch.App.exe";
     private const int PingTimeoutMilliseconds = 1000;
 
@@ -300,7 +295,7 @@ internal sealed class HostCoordinator : IDisposable
             return;
         }
 
-        using var process = Process.Start(new ProcessStartInfo(appPath, LaunchedFromHostArgument)
+        using var process = Process.Start(new ProcessStartInfo(appPath, HostControlCommands.LaunchedFromHostArgument)
         {
             UseShellExecute = false,
             WorkingDirectory = Path.GetDirectoryName(appPath)!
