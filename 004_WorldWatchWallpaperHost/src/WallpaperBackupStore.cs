@@ -38,7 +38,8 @@ internal static class WallpaperBackupStore
     }
 
     /// <summary>
-    /// Returns false when there is no backup. A monitor that had no wallpaper is left as it is.
+    /// Returns true only when at least one wallpaper was set back. A monitor that had no wallpaper
+    /// is left as it is.
     /// </summary>
     public static bool RestoreAndDelete(DesktopWallpaperManager manager, IAppLogger logger)
     {
@@ -49,14 +50,15 @@ internal static class WallpaperBackupStore
         }
 
         var entries = JsonSerializer.Deserialize<List<WallpaperBackupEntry>>(File.ReadAllText(RuntimePaths.WallpaperBackupFilePath)) ?? [];
-        foreach (var entry in entries.Where(entry => !string.IsNullOrWhiteSpace(entry.WallpaperPath)))
+        var restoredEntries = entries.Where(entry => !string.IsNullOrWhiteSpace(entry.WallpaperPath)).ToList();
+        foreach (var entry in restoredEntries)
         {
             manager.SetWallpaper(entry.MonitorId, entry.WallpaperPath);
         }
 
         File.Delete(RuntimePaths.WallpaperBackupFilePath);
-        logger.Info($"Wallpaper backup restored for {entries.Count} monitor(s) and deleted.");
-        return true;
+        logger.Info($"Wallpaper backup restored for {restoredEntries.Count} monitor(s) and deleted.");
+        return restoredEntries.Count > 0;
     }
 
     /// <summary>

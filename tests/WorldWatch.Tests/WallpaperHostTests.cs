@@ -107,6 +107,11 @@ public sealed class WallpaperHostTests : IsolatedAppDataTest
         Assert.Equal("/home/user/first.jpg", manager.GetWallpaper(monitorId));
         Assert.False(File.Exists(RuntimePaths.WallpaperBackupFilePath));
         Assert.False(WallpaperBackupStore.RestoreAndDelete(manager, _logger));
+
+        // A backup of a plain-colour desktop sets nothing back, so uninstall falls back.
+        manager.SetWallpaper(monitorId, "");
+        WallpaperBackupStore.CaptureIfMissing(manager, monitors, _logger);
+        Assert.False(WallpaperBackupStore.RestoreAndDelete(manager, _logger));
     }
 
     /// <summary>
