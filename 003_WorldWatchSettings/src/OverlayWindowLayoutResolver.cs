@@ -29,7 +29,7 @@ public static class OverlayWindowLayoutResolver
     private const int FloatingWindowGap = 12;
 
     /// <summary>
-    /// The composer passes headerBottomExtra: 12 when it draws the risk panel's header.
+    /// The composer passes bottomPadding: 12 when it draws the risk panel's header.
     /// </summary>
     private const int RiskHeaderBottomExtra = 12;
 
@@ -448,7 +448,7 @@ public static class OverlayWindowLayoutResolver
             request.WorkAreaRightMargin);
         var height = ClockBarLayoutMetricsResolver.Resolve(windowSizeMode, request.UiScale).BubbleHeight;
         var anchor = AppSettings.NormalizeAnchor(request.ClockBarAnchor, AppSettings.CreateDefaultClockBarWindowAnchor());
-        var top = (int)Math.Round(workArea.Top + (anchor.CenterY * workArea.Height) - (height / 2d));
+        var top = (int)Math.Round((anchor.CenterY * outerSize.Height) - (height / 2d));
         top = Math.Clamp(top, workArea.Top, Math.Max(workArea.Top, workArea.Bottom - height));
         return new Rectangle(workArea.Left, top, workArea.Width, height);
     }

@@ -26,7 +26,8 @@ public sealed class OverlayLayoutTests
         bool showBar = true,
         bool showRisk = true,
         bool showFx = true,
-        MofaRiskData? riskData = null)
+        MofaRiskData? riskData = null,
+        double clockBarY = 0.6)
     {
         return OverlayWindowLayoutResolver.Resolve(new OverlayWindowLayoutRequest(
             Outer,
@@ -40,7 +41,7 @@ public sealed class OverlayLayoutTests
             showFx,
             riskData ?? OverlayWindowLayoutResolver.CreateSampleRiskData(),
             clock,
-            Anchor(0.5, 0.6),
+            Anchor(0.5, clockBarY),
             risk,
             fx,
             false,
@@ -101,6 +102,16 @@ public sealed class OverlayLayoutTests
         Assert.True(layout.ResolvedRiskRect.IsEmpty);
         Assert.Null(layout.RiskLayout);
         Assert.False(layout.ResolvedFxRect.IsEmpty);
+    }
+
+    [Fact]
+    public void Resolve_ClockBarAnchorIsAFractionOfTheWholeScreen()
+    {
+        // The App stores the bar's drop point against the outer size, taskbar included.
+        var layout = Resolve(Anchor(0.85, 0.75), Anchor(0.85, 0.25), Anchor(0.65, 0.25), showClock: false, showRisk: false, showFx: false, clockBarY: 0.5);
+
+        var bar = layout.ResolvedClockBarRect;
+        Assert.InRange(bar.Top + (bar.Height / 2d), (Outer.Height / 2d) - 1, (Outer.Height / 2d) + 1);
     }
 
     [Fact]
