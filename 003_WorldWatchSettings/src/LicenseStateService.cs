@@ -20,7 +20,8 @@ public static class LicenseStateService
     /// <summary>
     /// Changes the settings in place only to set TrialStartUtc on first use and, when
     /// updateLastSeenUtc is true, to move LastSeenUtc forward to utcNow. LastSeenUtc never moves
-    /// backwards, so a rolled-back clock stays detected until it passes the last time seen.
+    /// backwards, so a rolled-back clock stays detected until it passes the last time seen. A trial
+    /// start later than utcNow counts as a rolled-back clock too.
     /// </summary>
     public static LicenseStateSnapshot Evaluate(AppSettings settings, DateTimeOffset utcNow, bool updateLastSeenUtc)
     {
@@ -28,7 +29,7 @@ public static class LicenseStateService
         var trialStartUtc = settings.TrialStartUtc.Value;
         var trialEndUtc = trialStartUtc.AddDays(TrialLengthDays);
 
-        var isClockRollbackDetected = settings.LastSeenUtc.HasValue && utcNow < settings.LastSeenUtc.Value;
+        var isClockRollbackDetected = utcNow < trialStartUtc || (settings.LastSeenUtc.HasValue && utcNow < settings.LastSeenUtc.Value);
         if (updateLastSeenUtc && !isClockRollbackDetected)
         {
             settings.LastSeenUtc = utcNow;

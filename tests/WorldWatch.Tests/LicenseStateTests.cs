@@ -49,6 +49,11 @@ public class LicenseStateTests
         Assert.True(snapshot.IsClockRollbackDetected);
         Assert.Equal("clock_rollback_detected", snapshot.ReasonCode);
         Assert.Equal(lastSeen, settings.LastSeenUtc);
+
+        // A trial that starts after now never ends unless it counts as a rolled-back clock.
+        var futureStart = LicenseStateService.Evaluate(new AppSettings { TrialStartUtc = Now.AddDays(1) }, Now, false);
+        Assert.True(futureStart.IsLimitedMode);
+        Assert.True(futureStart.IsClockRollbackDetected);
     }
 
     [Fact]
