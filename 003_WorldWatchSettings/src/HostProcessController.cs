@@ -54,11 +54,12 @@ public sealed class HostProcessController
     }
 
     /// <summary>
-    /// True when the host answers the reload command, whatever it answers.
+    /// True only when the host answers the reload command with "reloaded"; a failed reload
+    /// answers "error: ...".
     /// </summary>
-    public Task<bool> ReloadAsync()
+    public async Task<bool> ReloadAsync()
     {
-        return SendCommandAsync(HostControlCommands.Reload);
+        return await SendCommandAsync(HostControlCommands.Reload) == "reloaded";
     }
 
     /// <summary>
@@ -85,7 +86,7 @@ public sealed class HostProcessController
         var stopwatch = Stopwatch.StartNew();
         while (stopwatch.Elapsed < StartTimeout)
         {
-            if (await SendCommandAsync(HostControlCommands.Ping))
+            if (await SendCommandAsync(HostControlCommands.Ping) is not null)
             {
                 return true;
             }
@@ -103,7 +104,7 @@ public sealed class HostProcessController
         return false;
     }
 
-    private async Task<bool> SendCommandAsync(string command)
+    private async Task<string?> SendCommandAsync(string command)
     {
         try
         {
@@ -114,12 +115,12 @@ public sealed class HostProcessController
             await writer.WriteLineAsync(command);
             var response = await reader.ReadLineAsync();
             _logger.Info($"Wallpaper host answered '{command}': {response ?? "(no answer)"}");
-            return response is not null;
+            return response;
         }
         catch (Exception ex) when (ex is TimeoutException or IOException)
         {
             _logger.Info($"Wallpaper host did not take '{command}': {ex.Message}");
-            return false;
+            return null;
         }
     }
 
