@@ -106,8 +106,9 @@ internal sealed class HostCoordinator : IDisposable
             try
             {
                 // The settings App saves its routine edits without a reload command, so each frame
-                // reads the saved settings again.
+                // reads the saved settings again and hands them to the tray as well.
                 _settings = await _settingsStore.LoadAsync();
+                _trayIconService.Update(_settings);
                 await ComposeAndApplyAsync();
             }
             catch (Exception ex)
