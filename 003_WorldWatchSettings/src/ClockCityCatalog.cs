@@ -172,14 +172,17 @@ public static class ClockCityMapLayout
         return ((longitude + 180d) % 360d + 360d) % 360d - 180d;
     }
 
+    /// <summary>
+    /// Outline points at longitude 180 stay at the right edge rather than wrap to x = 0.
+    /// </summary>
     public static ClockMapPoint ProjectWallpaperGeoPoint(double longitude, double latitude, int width, int height)
     {
-        return Project(longitude, latitude, width, height);
+        return Project(Math.Clamp(longitude, -180d, 180d), latitude, width, height);
     }
 
     public static ClockMapPoint ProjectWallpaperCityPoint(ClockCityDefinition city, double width, double height)
     {
-        return Project(city.Longitude, city.Latitude, width, height);
+        return Project(NormalizeLongitudeForMap(city.Longitude), city.Latitude, width, height);
     }
 
     /// <summary>
@@ -199,7 +202,7 @@ public static class ClockCityMapLayout
 
     private static ClockMapPoint Project(double longitude, double latitude, double width, double height)
     {
-        var x = (NormalizeLongitudeForMap(longitude) + 180d) / 360d * width;
+        var x = (longitude + 180d) / 360d * width;
         var y = (90d - Math.Clamp(latitude, -90d, 90d)) / 180d * height;
         return new ClockMapPoint(x, y);
     }

@@ -89,6 +89,8 @@ public sealed class SettingsLibraryTests : IDisposable
         Assert.Equal((90 - sydney.Latitude) * 10, point.Y, 6);
         Assert.Equal(sydney.Longitude, ClockCityMapLayout.WallpaperScreenXToLongitude((int)point.X, 3600), 0);
         Assert.Equal(-170d, ClockCityMapLayout.NormalizeLongitudeForMap(190d), 6);
+        // An outline point on the 180° meridian stays at the right edge.
+        Assert.Equal(3600d, ClockCityMapLayout.ProjectWallpaperGeoPoint(180d, 0d, 3600, 1800).X, 6);
     }
 
     [Fact]
