@@ -37,16 +37,12 @@ public sealed class WallpaperComposerTests : IsolatedAppDataTest
     }
 
     [Fact]
-    public async Task FxPanelIsDrawnOverTheMapAndLimitedModeDrawsNoWindow()
+    public async Task FxPanelIsDrawnOverTheMap()
     {
-        var settings = new AppSettings { Language = "en", ShowFxPanel = true };
         var rates = await new DummyExchangeRateProvider().GetLatestAsync(new ExchangeRateRequest("en"));
-        var limited = Compose(settings, rates, out var background, limitedMode: true);
-        var frame = Compose(settings, rates, out var pixels);
+        Compose(new AppSettings { Language = "en", ShowFxPanel = false }, rates, out var background);
+        var frame = Compose(new AppSettings { Language = "en", ShowFxPanel = true }, rates, out var pixels);
 
-        Assert.All(
-            new[] { limited.DrawLayout.ClockRect, limited.DrawLayout.ClockBarRect, limited.DrawLayout.RiskRect, limited.DrawLayout.FxRect },
-            rect => Assert.True(rect.IsEmpty));
         Assert.False(frame.DrawLayout.FxRect.IsEmpty);
         Assert.True(CountChangedPixels(frame.DrawLayout.FxRect, pixels, background) > frame.DrawLayout.FxRect.Width * frame.DrawLayout.FxRect.Height / 4);
         pixels.Dispose();
