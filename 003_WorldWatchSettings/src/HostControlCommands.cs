@@ -11,6 +11,11 @@ public static class HostControlCommands
     public const string Ping = "ping";
 
     /// <summary>
+    /// The host's answer to Reload when the reload succeeded; a failed one answers "error: ...".
+    /// </summary>
+    public const string Reloaded = "reloaded";
+
+    /// <summary>
     /// Command-line switch the host's "open settings" passes when it starts the settings App.
     /// </summary>
     public const string LaunchedFromHostArgument = "--launched-from-host";

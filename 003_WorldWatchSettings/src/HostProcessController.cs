@@ -54,12 +54,11 @@ public sealed class HostProcessController
     }
 
     /// <summary>
-    /// True only when the host answers the reload command with "reloaded"; a failed reload
-    /// answers "error: ...".
+    /// True only when the host answers the reload command with HostControlCommands.Reloaded.
     /// </summary>
     public async Task<bool> ReloadAsync()
     {
-        return await SendCommandAsync(HostControlCommands.Reload) == "reloaded";
+        return await SendCommandAsync(HostControlCommands.Reload) == HostControlCommands.Reloaded;
     }
 
     /// <summary>

@@ -141,7 +141,7 @@ internal sealed class HostCoordinator : IDisposable
                     await LoadSettingsAsync();
                     _trayIconService.Update(_settings);
                     await ComposeAndApplyAsync();
-                    return "reloaded";
+                    return HostControlCommands.Reloaded;
                 }
                 catch (Exception ex)
                 {
