@@ -579,15 +579,31 @@ internal static partial class DayNightWallpaperComposer
             .Append(riskLayout.InnerBorderWidth.ToString("F2", CultureInfo.InvariantCulture)).Append(',')
             .Append(riskLayout.SectionRadius.ToString("F2", CultureInfo.InvariantCulture)).Append(',')
             .Append(riskLayout.SectionBorderWidth.ToString("F2", CultureInfo.InvariantCulture)).Append(',')
-            .Append(riskLayout.GroupNoteGap);
+            .Append(riskLayout.GroupNoteGap)
+            .Append("|font:")
+            .Append(riskLayout.TitleFontSize.ToString("F2", CultureInfo.InvariantCulture)).Append(',')
+            .Append(riskLayout.MetaFontSize.ToString("F2", CultureInfo.InvariantCulture)).Append(',')
+            .Append(riskLayout.GroupFontSize.ToString("F2", CultureInfo.InvariantCulture)).Append(',')
+            .Append(riskLayout.GroupNoteFontSize.ToString("F2", CultureInfo.InvariantCulture)).Append(',')
+            .Append(riskLayout.BodyFontSize.ToString("F2", CultureInfo.InvariantCulture))
+            .Append("|content:")
+            .Append(riskLayout.MetaRightInset).Append(',')
+            .Append(riskLayout.MetaStartRatio.ToString("F2", CultureInfo.InvariantCulture)).Append(',')
+            .Append(riskLayout.InnerPadding).Append(',')
+            .Append(riskLayout.DividerTopSpacing.ToString("F2", CultureInfo.InvariantCulture)).Append(',')
+            .Append(riskLayout.DividerBottomSpacing.ToString("F2", CultureInfo.InvariantCulture)).Append(',')
+            .Append(riskLayout.ContentTop).Append(',')
+            .Append(riskLayout.ContentLeft).Append(',')
+            .Append(riskLayout.ContentRight);
 
-        // Every group's text, grid shape, column widths and country list are included, so any
-        // change to the advisory content produces a new key.
+        // Every group's text, colour, grid shape, column widths and country list are included, so
+        // any change to the advisory content produces a new key.
         foreach (var group in riskLayout.Groups)
         {
             builder.Append("|g:")
                 .Append(group.Group.Label).Append(':')
                 .Append(group.Group.Note).Append(':')
+                .Append(group.Group.Color.ToArgb()).Append(':')
                 .Append(group.RowCount).Append(':')
                 .Append(group.ColumnCount).Append(':')
                 .Append(group.SectionHeight).Append(':')

@@ -43,14 +43,14 @@ internal static partial class DayNightWallpaperComposer
         // always gets a positive width.
         var erTitleMaxWidth = Math.Max(1f, bubbleRect.Width - (innerPaddingValue * 2f) - 2f);
         // The meta line is shrunk to fit that width, with a floor of 12 pixels in the compact
-        // layout.
+        // layout and 14 pixels otherwise.
         var fittedMetaSize = FitFontSizeToWidth(
             graphics,
             metaText,
             "Segoe UI",
             FontStyle.Regular,
             metaSize,
-            fullHdCompactLayout ? 12f : ClockBarJapaneseDateChipHorizontalPadding,
+            fullHdCompactLayout ? 12f : 14f,
             erTitleMaxWidth);
         using var titleFont = new Font("Segoe UI", titleSize, FontStyle.Regular, GraphicsUnit.Pixel);
         using var metaFont = new Font("Segoe UI", fittedMetaSize, FontStyle.Regular, GraphicsUnit.Pixel);
@@ -497,10 +497,10 @@ internal static partial class DayNightWallpaperComposer
         float sectionBorderWidth = 1f)
     {
         using var sectionPath = BuildRoundedRectanglePath(sectionRect, (int)Math.Round(sectionRadius));
-        // The section fill always uses alpha 40 over the tint colour, whatever alpha the tint
-        // carries.
+        // The section fill always uses alpha 40 and the border alpha 28 over the tint colour,
+        // whatever alpha the tint carries.
         using var sectionBrush = new SolidBrush(Color.FromArgb(40, tintColor.R, tintColor.G, tintColor.B));
-        using var borderPen = new Pen(Color.FromArgb(SharedOverlayHorizontalPadding, tintColor.R, tintColor.G, tintColor.B), sectionBorderWidth);
+        using var borderPen = new Pen(Color.FromArgb(28, tintColor.R, tintColor.G, tintColor.B), sectionBorderWidth);
         graphics.FillPath(sectionBrush, sectionPath);
         graphics.DrawPath(borderPen, sectionPath);
     }

@@ -82,7 +82,7 @@ internal static partial class DayNightWallpaperComposer
 
         int contentLeft = layout.ContentLeft;
         float dayColumnLeft = contentLeft + cityColumnWidth + columnGap;
-        float timeColumnLeft = dayColumnLeft + dayColumnWidth + columnGap;
+        float timeColumnLeft = contentLeft + cityColumnWidth + columnGap;
         if (includeDayColumn)
         {
             dayColumnLeft = contentLeft + cityColumnWidth + columnGap;
