@@ -279,10 +279,10 @@ public sealed partial class MainWindow : Window
         }
 
         // The refresh is scheduled outside the semaphore so a slow host reload never holds up the
-        // next save.
+        // next save, and on the UI thread, which alone replaces the debounce token source.
         if (saveSucceeded)
         {
-            ScheduleImmediateHostRefresh();
+            _ = DispatcherQueue.TryEnqueue(ScheduleImmediateHostRefresh);
         }
     }
 
@@ -394,6 +394,13 @@ public sealed partial class MainWindow : Window
         {
             // Releasing lets a later `QueueImmediateHostRefresh` call start a new pass.
             _hostRefreshSemaphore.Release();
+        }
+
+        // A request that came after the last check found the semaphore still held and its
+        // processor exited, so a new pass is started for it here.
+        if (Volatile.Read(ref _pendingImmediateHostRefreshRequested) != 0)
+        {
+            _ = ProcessQueuedImmediateHostRefreshAsync();
         }
     }
 

@@ -555,8 +555,8 @@ public sealed partial class MainWindow : Window
         var block = new Border
         {
             Tag = target,
-            CornerRadius = new CornerRadius(18),
-            Padding = new Thickness(14, WindowLayoutPreviewFloatingCornerRadius, 14, WindowLayoutPreviewFloatingCornerRadius),
+            CornerRadius = new CornerRadius(WindowLayoutPreviewFloatingCornerRadius),
+            Padding = new Thickness(14, 10, 14, 10),
             Child = label,
         };
         // Pressed, moved and released handlers carry out dragging. Capture loss and cancel share

@@ -133,8 +133,8 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Moves the window before resizing it. Any failure is logged as a warning and never stops
-    /// initialization.
+    /// Resizes the window, then centres it at the size clamped to the work area. Any failure is
+    /// logged as a warning and never stops initialization.
     /// </summary>
     private void SetWindowSize(int width, int height)
     {
@@ -143,8 +143,8 @@ public sealed partial class MainWindow : Window
             var appWindow = AppWindow;
             if (appWindow is not null)
             {
-                RestoreAndCenterAppWindow(appWindow, width, height);
                 appWindow.Resize(new global::Windows.Graphics.SizeInt32(width, height));
+                RestoreAndCenterAppWindow(appWindow, width, height);
             }
         }
         catch (Exception ex)
@@ -181,7 +181,7 @@ public sealed partial class MainWindow : Window
             var x = workArea.X + Math.Max(0, (workArea.Width - clampedWidth) / 2);
             var y = workArea.Y + Math.Max(0, (workArea.Height - clampedHeight) / 2);
 
-            appWindow.Move(new global::Windows.Graphics.PointInt32(x, y));
+            appWindow.MoveAndResize(new global::Windows.Graphics.RectInt32(x, y, clampedWidth, clampedHeight));
         }
         catch (Exception ex)
         {

@@ -726,6 +726,8 @@ namespace WorldWatch.App
             NotifyPropertyChanged(nameof(IsRiskDisplayWindowOnlyAvailable));
             NotifyPropertyChanged(nameof(IsRiskDisplayNoneAvailable));
             NotifyPropertyChanged(nameof(IsRiskWindowPlacementEnabled));
+            NotifyPropertyChanged(nameof(IsFxWindowEnabled));
+            NotifyPropertyChanged(nameof(IsFxWindowDisabled));
             // Each availability raiser also bumps the layout token, so the preview is rebuilt with
             // the windows the new mode allows.
             RaiseClockWindowAvailabilityChanged();
@@ -1027,6 +1029,9 @@ namespace WorldWatch.App
             NotifyPropertyChanged(nameof(SelectedAdditionalClockCityCount));
             NotifyPropertyChanged(nameof(ClockCitiesSelectionCountText));
             NotifyPropertyChanged(nameof(ClockCitiesSelectedSummaryText));
+            // The preview's clock windows are built from the enabled cities, so a toggle rebuilds
+            // them.
+            BumpWindowLayoutStateToken();
         }
 
         private string FormatClockCityTime(string windowsTimeZoneId, double utcOffsetHours)
