@@ -1,6 +1,6 @@
 // Stand-in for the Windows shell's DesktopWallpaper COM object (CLSID C2CF3110-460E-4FC1-B9D0-8A1C0C9CC4BD,
 // interface IDesktopWallpaper), compiled into WorldWatch.WallpaperHost in place of
-// 004_WorldWatchWallpaperHost/src/DesktopWallpaper.cs on builds for systems other than Windows.
+// WorldWatch.WallpaperHost/src/DesktopWallpaper.cs on builds for systems other than Windows.
 // It lists the monitors WinForms reports (Screen.AllScreens, the device name as monitor id) and keeps
 // each monitor's wallpaper path, the position and the background colour in a small JSON state file,
 // desktop-wallpaper-stand-in.json in the user's local application data folder, so that another
