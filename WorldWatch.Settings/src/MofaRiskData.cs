@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 
-using WorldWatch.Data;
-
 namespace WorldWatch.Settings;
 
 /// <summary>
