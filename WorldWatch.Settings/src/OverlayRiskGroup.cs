@@ -4,19 +4,19 @@ using System.Drawing;
 namespace WorldWatch.Settings;
 
 /// <summary>
-/// Describes one group of countries to colour on the overlay map.
+/// One risk level's group of countries in the travel-risk panel.
 /// </summary>
 /// <param name="Label">
-/// Short display label shown in the map legend.
+/// Group header, e.g. "Level 4".
 /// </param>
 /// <param name="Color">
-/// Fill colour for countries in this group.
+/// Tint of the group's section, and colour of its header and country markers.
 /// </param>
 /// <param name="Note">
-/// Tooltip text shown when hovering over a country in this group.
+/// Advisory text drawn beside the header, e.g. "Evacuate".
 /// </param>
 /// <param name="Countries">
-/// Country names and/or ISO alpha-2 codes in this group.
+/// Country names in the display language, in data order.
 /// </param>
 public sealed record OverlayRiskGroup(
     string Label,
