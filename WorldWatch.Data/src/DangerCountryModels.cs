@@ -109,7 +109,6 @@ public sealed record DangerCountrySnapshot(
     /// </summary>
     public static DangerCountrySnapshot Unknown(string? sourceUrl = null, DateTimeOffset? fetchedAt = null)
     {
-        var resolvedFetchedAt = fetchedAt ?? DateTimeOffset.Now;
         return new DangerCountrySnapshot(
             Array.Empty<DangerCountryEntry>(),
             Array.Empty<string>(),
@@ -117,7 +116,7 @@ public sealed record DangerCountrySnapshot(
             Array.Empty<string>(),
             Array.Empty<string>(),
             null,
-            resolvedFetchedAt,
+            fetchedAt ?? DateTimeOffset.Now,
             false,
             sourceUrl ?? DefaultSourceUrl,
             0,
