@@ -7,7 +7,7 @@ public sealed class DummyExchangeRateProvider : IExchangeRateProvider
         CancellationToken cancellationToken = default)
     {
         // Honours cancellation before building the snapshot; a token already cancelled makes the
-        // returned task fault instead of yielding data.
+        // call throw instead of returning data, as the method is not async.
         cancellationToken.ThrowIfCancellationRequested();
 
         // Fixed rates, each quoted as yen per one unit of the base currency, for example 1 USD =
