@@ -49,7 +49,7 @@ internal static partial class DayNightWallpaperComposer
                         byte green = pixels[offset + 1];
                         byte red = pixels[offset + 2];
                         byte alpha = pixels[offset + 3];
-                        if (alpha < SharedOverlayTopPadding)
+                        if (alpha < 16)
                         {
                             continue;
                         }
@@ -529,8 +529,8 @@ internal static partial class DayNightWallpaperComposer
             builder.Append(MofaRiskPaintCache.GetGeoJsonFingerprint());
         }
 
-        // The lowercase hex SHA-256 is cut to its first SharedOverlayTopPadding characters.
-        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(builder.ToString()))).ToLowerInvariant()[..SharedOverlayTopPadding];
+        // The lowercase hex SHA-256 is cut to its first 16 characters.
+        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(builder.ToString()))).ToLowerInvariant()[..16];
     }
 
     private static DateTime RoundRenderTimestamp(DateTime utcNow)

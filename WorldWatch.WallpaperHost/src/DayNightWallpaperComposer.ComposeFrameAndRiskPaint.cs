@@ -42,7 +42,6 @@ internal static partial class DayNightWallpaperComposer
     private const int SharedOverlayHorizontalPadding = 28;
     private const int OverlayPanelHeaderMinGap = 18;
     private const float OverlayPanelDividerInset = 20f;
-    private const float OverlayPanelRiskMetaStartRatio = 0.68f;
     private const float ClockBarDateChipTextShadowOffsetY = 1f;
     private const float ClockBarJapaneseDateChipHorizontalPadding = 14f;
     private const float ClockBarJapaneseDateChipMinimumWidth = 56f;
@@ -294,7 +293,7 @@ internal static partial class DayNightWallpaperComposer
 
     private static string BuildHashKey(string text)
     {
-        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant()[..SharedOverlayTopPadding];
+        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant()[..16];
     }
 
     /// <summary>

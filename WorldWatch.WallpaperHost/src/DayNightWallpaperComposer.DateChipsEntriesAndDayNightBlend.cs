@@ -233,7 +233,7 @@ internal static partial class DayNightWallpaperComposer
     {
         // Font size is only tried down to a floor of at least 10 px. If nothing fits, the floor is
         // returned anyway.
-        var minimumTextSize = Math.Max(10f, baseTextSize - ClockBarJapaneseDateChipHorizontalPadding);
+        var minimumTextSize = Math.Max(10f, baseTextSize - 14f);
         // 56 px of the bubble width is excluded from the usable inner width, and it is never below
         // 1.
         var innerWidth = Math.Max(1, bubbleWidth - 56);
@@ -286,7 +286,7 @@ internal static partial class DayNightWallpaperComposer
 
         if (entryCount >= 10)
         {
-            return ClockBarJapaneseDateChipHorizontalPadding;
+            return 14f;
         }
 
         return 20f;
@@ -782,8 +782,8 @@ internal static partial class DayNightWallpaperComposer
         var pre = EvaluateBand(darkness, 0.18f, 0.10f) * 0.008f;
         var ripe = EvaluateBand(darkness, 0.34f, 0.13f) * 0.022f;
         var apricot = EvaluateBand(darkness, 0.52f, 0.15f) * 0.046f;
-        var vermillion = EvaluateBand(darkness, OverlayPanelRiskMetaStartRatio, 0.12f) * 0.036f;
-        var magenta = EvaluateBand(darkness, ClockBarDateChipTextShadowOffsetY, 0.14f) * 0.058f;
+        var vermillion = EvaluateBand(darkness, 0.68f, 0.12f) * 0.036f;
+        var magenta = EvaluateBand(darkness, 1f, 0.14f) * 0.058f;
         var blueViolet = SmoothStep(0.78f, 1f, darkness) * 0.052f;
         var strength = pre + ripe + apricot + vermillion + magenta + blueViolet;
         if (strength <= 0.0001f)

@@ -408,7 +408,7 @@ internal static partial class DayNightWallpaperComposer
             using Font singleTopFont = CreateClockBarDateChipFont(graphics, topText, topFont, ClockBarDateChipFontFamilyName, topFontMaxSize, topBoundSize);
 
             using GraphicsPath chipPath = BuildRoundedRectanglePath(chipRect, 0);
-            using Pen borderPen = new(chipBorder, ClockBarDateChipTextShadowOffsetY);
+            using Pen borderPen = new(chipBorder, 1f);
             using SolidBrush fillBrush = new(chipFill);
             using SolidBrush textBrush = new(ClockBarDateChipTextColor);
             using SolidBrush textShadowBrush = new(Color.FromArgb(64, 0, 0, 0));
@@ -427,7 +427,7 @@ internal static partial class DayNightWallpaperComposer
 
         Rectangle fullChipRect = Rectangle.Round(new RectangleF(badgeAreaRect.Left + (badgeAreaRect.Width - chipDrawWidth) / 2f, chipTop, chipDrawWidth, chipHeight));
         using GraphicsPath fullChipPath = BuildRoundedRectanglePath(fullChipRect, 0);
-        using Pen fullBorderPen = new(chipBorder, ClockBarDateChipTextShadowOffsetY);
+        using Pen fullBorderPen = new(chipBorder, 1f);
         using SolidBrush fullFillBrush = new(chipFill);
         using SolidBrush dualTextBrush = new(ClockBarDateChipTextColor);
         using SolidBrush dualTextShadowBrush = new(Color.FromArgb(64, 0, 0, 0));

@@ -526,14 +526,14 @@ internal static partial class DayNightWallpaperComposer
     }
 
     /// <summary>
-    /// Ramps smoothly from 0 to 1 over the first DaySeaBlueLeadMin rows and back to 0 over the last
-    /// DaySeaBlueLeadMin rows, taking the lower of the two ramps. If the span is shorter than twice
+    /// Ramps smoothly from 0 to 1 over the first 40 rows and back to 0 over the last
+    /// 40 rows, taking the lower of the two ramps. If the span is shorter than twice
     /// that length, the peak stays below 1.
     /// </summary>
     private static float ComputeArtifactFade(int y, int startY, int endY)
     {
-        var riseBlend = SmoothStep(startY, startY + DaySeaBlueLeadMin, y);
-        var fallBlend = 1f - SmoothStep(endY - DaySeaBlueLeadMin, endY, y);
+        var riseBlend = SmoothStep(startY, startY + 40, y);
+        var fallBlend = 1f - SmoothStep(endY - 40, endY, y);
         return Math.Clamp(Math.Min(riseBlend, fallBlend), 0f, 1f);
     }
 
