@@ -367,9 +367,9 @@ namespace WorldWatch.WallpaperHost
 
         /// <summary>
         /// Draws only the live times over the cached background, each right-aligned to the end of
-        /// the time column. The right edge is built from a fixed 28 px left offset plus the column
-        /// widths and gaps; a day column of zero width or less is dropped with its gap. It must land
-        /// where the static layout's columns end for the times to line up.
+        /// the time column. The right edge is built from the fixed SharedOverlayHorizontalPadding left
+        /// offset plus the column widths and gaps; a day column of zero width or less is dropped with
+        /// its gap. It must land where the static layout's columns end for the times to line up.
         /// </summary>
         private static void DrawSummaryBubbleDynamicTimes(
             Graphics graphics,
@@ -401,7 +401,7 @@ namespace WorldWatch.WallpaperHost
                 titleFont,
                 dayFont);
             var timeRightEdge =
-                bubbleRect.Left + 28 + cityColumnWidth + columnGap
+                bubbleRect.Left + SharedOverlayHorizontalPadding + cityColumnWidth + columnGap
                 + (dayColumnWidth > 0f ? dayColumnWidth + columnGap : 0f)
                 + timeColumnWidth;
 

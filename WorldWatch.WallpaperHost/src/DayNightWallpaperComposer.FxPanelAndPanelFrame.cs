@@ -382,7 +382,7 @@ internal static partial class DayNightWallpaperComposer
         int metaRightInset = 12,
         Color? metaTextColorOverride = null,
         float? metaStartRatioOverride = null,
-        int innerPadding = 28,
+        int innerPadding = SharedOverlayHorizontalPadding,
         float dividerTopSpacing = 8f,
         float dividerBottomSpacing = 11f,
         int? contentTopOverride = null,

@@ -111,7 +111,7 @@ internal static partial class DayNightWallpaperComposer
             MeasureTextHeight(graphics, "東京", cityFont),
             Math.Max(
                 MeasureTextHeight(graphics, "4/7(火)", dayFont),
-                MeasureTextHeight(graphics, "00:00", timeFont)));
+                MeasureTextHeight(graphics, ClockTimeWidthSampleText, timeFont)));
         for (int index = 0; index < entries.Count; index++)
         {
             ClockSummaryEntry entry = entries[index];
