@@ -69,7 +69,7 @@ internal static partial class DayNightWallpaperComposer
 
             // The block is centred vertically. A block taller than the area starts at the top
             // instead of above it.
-            var timeBlockTop = renderRect.Top + Math.Max(0, (availableBlockHeight - resolvedBlockHeight) / 2f);
+            var blockTop = renderRect.Top + Math.Max(0, (availableBlockHeight - resolvedBlockHeight) / 2f);
             var textLeft = entryLayout.ContainerX;
             var containerWidth = entryLayout.ContainerWidth;
             // Entries in a dated group are pushed right past the date chip. The right edge stays
@@ -82,20 +82,20 @@ internal static partial class DayNightWallpaperComposer
                 containerWidth = Math.Max(1, fixedRight - shiftedTextLeft);
             }
 
-            var rowRect = new RectangleF(
+            var cityRowRect = new RectangleF(
                 textLeft,
-                timeBlockTop,
+                blockTop,
                 containerWidth,
                 Math.Max(resolvedCityRowHeight, naturalCityHeight));
 
-            var secondRowRect = new RectangleF(
+            var timeRowRect = new RectangleF(
                 textLeft,
-                timeBlockTop + Math.Max(resolvedCityRowHeight, naturalCityHeight) + resolvedEntryGap,
+                blockTop + Math.Max(resolvedCityRowHeight, naturalCityHeight) + resolvedEntryGap,
                 containerWidth,
                 Math.Max(resolvedTimeRowHeight, naturalTimeHeight));
 
-            var cityPoint = ResolveClockBarTextTopLeft(graphics, cityText, cityFont, rowRect, nudgeY: 0f);
-            var timePoint = ResolveClockBarTextTopLeft(graphics, timeText, timeFont, secondRowRect, nudgeY: 0f);
+            var cityPoint = ResolveClockBarTextTopLeft(graphics, cityText, cityFont, cityRowRect, nudgeY: 0f);
+            var timePoint = ResolveClockBarTextTopLeft(graphics, timeText, timeFont, timeRowRect, nudgeY: 0f);
 
             DrawShadowedText(
                 graphics,

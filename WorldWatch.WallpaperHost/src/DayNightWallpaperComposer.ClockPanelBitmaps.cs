@@ -280,7 +280,7 @@ namespace WorldWatch.WallpaperHost
                 // This places the text's right edge on the day column's right edge, so dates of
                 // different lengths line up on the right.
                 var referenceDayRightEdge = dayX + dayColumnWidth;
-                var referenceDayCenteredX =
+                var referenceDayLeft =
                     referenceDayRightEdge
                     - MeasureTextWidth(graphics, referenceDayText, dayFont);
                 DrawShadowedText(
@@ -289,7 +289,7 @@ namespace WorldWatch.WallpaperHost
                     dayFont,
                     primaryDateBrush,
                     shadowBrush,
-                    referenceDayCenteredX,
+                    referenceDayLeft,
                     referenceDayY);
             }
 
@@ -337,7 +337,7 @@ namespace WorldWatch.WallpaperHost
                             0,
                             (rowHeight - MeasureTextHeight(graphics, entry.DayText, dayFont)) / 2f);
                     var rowDayRightEdge = dayX + dayColumnWidth;
-                    var rowDayCenteredX =
+                    var rowDayLeft =
                         rowDayRightEdge - MeasureTextWidth(graphics, entry.DayText, dayFont);
                     DrawShadowedText(
                         graphics,
@@ -345,7 +345,7 @@ namespace WorldWatch.WallpaperHost
                         dayFont,
                         dateBrush,
                         shadowBrush,
-                        rowDayCenteredX,
+                        rowDayLeft,
                         rowDayY);
                 }
 
@@ -773,13 +773,13 @@ namespace WorldWatch.WallpaperHost
                     metrics);
             }
 
-            DrawClockBarOuterHorizontalBorders(graphics, renderRect);
+            DrawClockBarTopBorder(graphics, renderRect);
         }
 
         /// <summary>
-        /// Despite the plural name, only the top one-pixel edge is painted.
+        /// Only the top one-pixel edge is painted.
         /// </summary>
-        private static void DrawClockBarOuterHorizontalBorders(
+        private static void DrawClockBarTopBorder(
             Graphics graphics,
             Rectangle renderRect)
         {

@@ -493,7 +493,7 @@ internal static partial class DayNightWallpaperComposer
         return referenceEntry;
     }
 
-    private static ClockBarDateMarker BuildClockBarDateEntry(
+    private static ClockBarDateMarker BuildClockBarDateMarker(
         DateTimeOffset localTime,
         string language,
         string dateKey,

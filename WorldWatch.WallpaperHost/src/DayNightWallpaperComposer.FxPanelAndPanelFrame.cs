@@ -34,14 +34,14 @@ internal static partial class DayNightWallpaperComposer
         var titleSize = OverlayWindowLayoutResolver.GetFxOverlayTitleTextSize(overlayTextSize);
         var metaSize = OverlayWindowLayoutResolver.GetFxOverlayMetaTextSize(overlayTextSize, fullHdCompactLayout);
         var bodySize = OverlayWindowLayoutResolver.GetFxOverlayBodyTextSize(overlayTextSize, fullHdCompactLayout);
-        var remittanceSize = OverlayWindowLayoutResolver.GetFxOverlayValueTextSize(overlayTextSize, fullHdCompactLayout);
+        var valueSize = OverlayWindowLayoutResolver.GetFxOverlayValueTextSize(overlayTextSize, fullHdCompactLayout);
         var innerPaddingValue = OverlayWindowLayoutResolver.GetFxOverlayInnerPadding(
             normalizedWindowSizeMode,
             overlayUiScale,
             fullHdCompactLayout);
         // The meta text may use the full inner width less 2 pixels, floored at 1 so the fit below
         // always gets a positive width.
-        var erTitleMaxWidth = Math.Max(1f, bubbleRect.Width - (innerPaddingValue * 2f) - 2f);
+        var metaMaxWidth = Math.Max(1f, bubbleRect.Width - (innerPaddingValue * 2f) - 2f);
         // The meta line is shrunk to fit that width, with a floor of 12 pixels in the compact
         // layout and 14 pixels otherwise.
         var fittedMetaSize = FitFontSizeToWidth(
@@ -51,14 +51,14 @@ internal static partial class DayNightWallpaperComposer
             FontStyle.Regular,
             metaSize,
             fullHdCompactLayout ? 12f : 14f,
-            erTitleMaxWidth);
+            metaMaxWidth);
         using var titleFont = new Font("Segoe UI", titleSize, FontStyle.Regular, GraphicsUnit.Pixel);
         using var metaFont = new Font("Segoe UI", fittedMetaSize, FontStyle.Regular, GraphicsUnit.Pixel);
         using var labelFont = new Font("Segoe UI", bodySize, FontStyle.Regular, GraphicsUnit.Pixel);
-        using var valueFont = new Font("Segoe UI", remittanceSize, FontStyle.Regular, GraphicsUnit.Pixel);
+        using var valueFont = new Font("Segoe UI", valueSize, FontStyle.Regular, GraphicsUnit.Pixel);
 
-        using var rateBrush = new SolidBrush(OverlayPanelBodyTextColor);
-        using var remittanceBrush = new SolidBrush(OverlayPanelValueTextColor);
+        using var labelBrush = new SolidBrush(OverlayPanelBodyTextColor);
+        using var valueBrush = new SolidBrush(OverlayPanelValueTextColor);
         using var shadowBrush = new SolidBrush(OverlayPanelShadowColor);
         var layout = DrawOverlayPanelFrame(
             graphics,
@@ -137,11 +137,11 @@ internal static partial class DayNightWallpaperComposer
             var rateLeft = rateRight - rateWidth;
 
             // Labels sit 3 pixels lower than the value text, which starts at the row top.
-            DrawShadowedText(graphics, entry.BaseLabel, labelFont, rateBrush, shadowBrush, baseLabelLeft, rowTop + 3);
-            DrawShadowedText(graphics, entry.SampleRate, valueFont, remittanceBrush, shadowBrush, rateLeft, rowTop);
+            DrawShadowedText(graphics, entry.BaseLabel, labelFont, labelBrush, shadowBrush, baseLabelLeft, rowTop + 3);
+            DrawShadowedText(graphics, entry.SampleRate, valueFont, valueBrush, shadowBrush, rateLeft, rowTop);
             if (quoteLabelWidth > 0f)
             {
-                DrawShadowedText(graphics, entry.QuoteLabel, labelFont, rateBrush, shadowBrush, quoteRight, rowTop + 3);
+                DrawShadowedText(graphics, entry.QuoteLabel, labelFont, labelBrush, shadowBrush, quoteRight, rowTop + 3);
             }
 
             // Dividers go only between rows, never below the last one.

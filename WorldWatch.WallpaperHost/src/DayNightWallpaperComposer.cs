@@ -673,7 +673,7 @@ internal static partial class DayNightWallpaperComposer
             if (!string.Equals(previousDateKey, dateKey, StringComparison.Ordinal))
             {
                 currentDayIndex += 1;
-                clockBarDateMarkers.Add(BuildClockBarDateEntry(localTime, language, dateKey, currentDayIndex, false));
+                clockBarDateMarkers.Add(BuildClockBarDateMarker(localTime, language, dateKey, currentDayIndex, false));
                 previousDateKey = dateKey;
             }
 
