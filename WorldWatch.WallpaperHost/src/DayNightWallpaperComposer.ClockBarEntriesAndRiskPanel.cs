@@ -211,8 +211,7 @@ internal static partial class DayNightWallpaperComposer
         float[] widths = entries
             .Select(entry => Math.Max(desiredContainerWidth, MeasureClockBarEntryWidth(graphics, entry, cityFont, timeFont, entries.Count, ClockTimeWidthSampleText)))
             .ToArray();
-        var availableWidth = contentWidth;
-        var entryGap = ResolveClockBarEntryGap(availableWidth, widths);
+        var entryGap = ResolveClockBarEntryGap(contentWidth, widths);
         float[] lefts = ResolveClockBarEntryLefts(entries, widths, contentLeft, contentRight, entryGap);
         var zones = ResolveClockBarDateZones(entries, bubbleRect, lefts, widths);
         var zoneReserveWidths = BuildClockBarZoneReserveWidthMap(
@@ -223,7 +222,7 @@ internal static partial class DayNightWallpaperComposer
             timeFont,
             metrics);
         var totalZoneReserveWidth = zoneReserveWidths.Values.Sum();
-        var contentAvailableWidth = Math.Max(1, availableWidth - totalZoneReserveWidth);
+        var contentAvailableWidth = Math.Max(1, contentWidth - totalZoneReserveWidth);
         // The gap is recomputed after date reserves are subtracted. The first pass was needed only
         // to place entries well enough to find the zones.
         entryGap = ResolveClockBarEntryGap((int)Math.Round(contentAvailableWidth), widths);

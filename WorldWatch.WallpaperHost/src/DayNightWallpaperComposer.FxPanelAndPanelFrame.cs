@@ -472,7 +472,7 @@ internal static partial class DayNightWallpaperComposer
             return (int)Math.Ceiling((double)titleHeight + headerLineGap + MeasureTextBlockHeight(graphics, metaText, metaFont));
         }
 
-        return (int)Math.Ceiling(Math.Max(titleHeight, string.IsNullOrWhiteSpace(metaText) ? 0f : (float)MeasureTextBlockHeight(graphics, metaText, metaFont)));
+        return (int)Math.Ceiling(Math.Max(titleHeight, string.IsNullOrWhiteSpace(metaText) ? 0f : MeasureTextBlockHeight(graphics, metaText, metaFont)));
     }
 
     private static int GetOverlayPanelContentTop(Graphics graphics, string titleText, string? metaText, Font titleFont, Font metaFont)

@@ -384,7 +384,7 @@ internal static partial class DayNightWallpaperComposer
             badgeHeight);
 
         float chipHeightArea = Math.Max(1f, badgeAreaRect.Height - 2f);
-        float chipHeight = Math.Max(1f, Math.Min((float)metrics.DateChipHeight, chipHeightArea));
+        float chipHeight = Math.Max(1f, Math.Min(metrics.DateChipHeight, chipHeightArea));
         float chipTop = badgeAreaRect.Top + ((chipHeightArea - chipHeight) / 2f);
         float bubbleBottomSafeTop = bubbleRect.Bottom - 4f;
         // The chip is lifted to stay 4 px above the bubble bottom, but never above the top of the
@@ -666,8 +666,7 @@ internal static partial class DayNightWallpaperComposer
         // false, so a NaN entry position never counts as an intrusion.
         if (!float.IsNaN(firstEntryLeft))
         {
-            float firstEntryStart = firstEntryLeft;
-            float clearedDateLeft = firstEntryStart - 10f;
+            float clearedDateLeft = firstEntryLeft - 10f;
             clipRight = Math.Min(clipRight, clearedDateLeft);
         }
 
