@@ -1,8 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
+using System.Drawing.Text;
 using System.Linq;
 using System.Globalization;
+using System.Text;
+using WorldWatch.Settings;
 
 namespace WorldWatch.WallpaperHost;
 
@@ -15,7 +20,7 @@ internal static partial class DayNightWallpaperComposer
         IReadOnlyList<ClockBarDateMarker> dateMarkers,
         Font cityFont,
         Font timeFont,
-        WorldWatch.Settings.ClockBarLayoutMetrics metrics)
+        ClockBarLayoutMetrics metrics)
     {
         using var textBrush = new SolidBrush(ClockBarTextColor);
         using var shadowBrush = new SolidBrush(ClockBarShadowColor);
@@ -124,7 +129,7 @@ internal static partial class DayNightWallpaperComposer
         IReadOnlyList<ClockBarDateMarker> dateMarkers,
         Font cityFont,
         Font timeFont,
-        WorldWatch.Settings.ClockBarLayoutMetrics metrics,
+        ClockBarLayoutMetrics metrics,
         IReadOnlyList<ClockBarEntryTextLayout> entryLayout)
     {
         // With no entries there are no groups to shift.
@@ -198,7 +203,7 @@ internal static partial class DayNightWallpaperComposer
         IReadOnlyList<ClockBarDateMarker> dateMarkers,
         Font cityFont,
         Font timeFont,
-        WorldWatch.Settings.ClockBarLayoutMetrics metrics)
+        ClockBarLayoutMetrics metrics)
     {
         var horizontalPadding = metrics.HorizontalPadding;
         var contentLeft = bubbleRect.Left + horizontalPadding;
@@ -313,7 +318,7 @@ internal static partial class DayNightWallpaperComposer
         Graphics graphics,
         Font cityFont,
         Font timeFont,
-        WorldWatch.Settings.ClockBarLayoutMetrics metrics)
+        ClockBarLayoutMetrics metrics)
     {
         var reserveWidths = new Dictionary<int, float>();
         var markerByGroup = dateMarkers
@@ -333,7 +338,7 @@ internal static partial class DayNightWallpaperComposer
         return reserveWidths;
     }
 
-    private static void DrawTravelAdvisoryBubble(Graphics graphics, WorldWatch.Settings.OverlayWindowLayoutResult overlayLayout, Rectangle bubbleRect)
+    private static void DrawTravelAdvisoryBubble(Graphics graphics, OverlayWindowLayoutResult overlayLayout, Rectangle bubbleRect)
     {
         var riskLayout = overlayLayout.RiskLayout;
         if (bubbleRect.IsEmpty || riskLayout == null || overlayLayout.RiskGroups.Count == 0)
@@ -480,7 +485,7 @@ internal static partial class DayNightWallpaperComposer
         }
     }
 
-    private static void DrawTravelAdvisoryBubbleCached(Graphics graphics, WorldWatch.Settings.OverlayWindowLayoutResult overlayLayout)
+    private static void DrawTravelAdvisoryBubbleCached(Graphics graphics, OverlayWindowLayoutResult overlayLayout)
     {
         var bubbleRect = overlayLayout.ResolvedRiskRect;
         if (bubbleRect.IsEmpty || overlayLayout.RiskLayout == null || overlayLayout.RiskGroups.Count == 0)
@@ -491,7 +496,7 @@ internal static partial class DayNightWallpaperComposer
         DrawTravelAdvisoryBubble(graphics, overlayLayout, bubbleRect);
     }
 
-    private static Bitmap? GetOrCreateTravelAdvisoryBubbleBitmap(WorldWatch.Settings.OverlayWindowLayoutResult overlayLayout, Size bubbleSize)
+    private static Bitmap? GetOrCreateTravelAdvisoryBubbleBitmap(OverlayWindowLayoutResult overlayLayout, Size bubbleSize)
     {
         // A zero or negative size returns null, because Bitmap cannot be created with such
         // dimensions.
@@ -516,14 +521,14 @@ internal static partial class DayNightWallpaperComposer
         return bitmap;
     }
 
-    private static Bitmap CreateTravelAdvisoryBubbleBitmap(WorldWatch.Settings.OverlayWindowLayoutResult overlayLayout, Size bubbleSize)
+    private static Bitmap CreateTravelAdvisoryBubbleBitmap(OverlayWindowLayoutResult overlayLayout, Size bubbleSize)
     {
-        var bitmap = new Bitmap(bubbleSize.Width, bubbleSize.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+        var bitmap = new Bitmap(bubbleSize.Width, bubbleSize.Height, PixelFormat.Format32bppArgb);
         using var graphics = Graphics.FromImage(bitmap);
-        graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-        graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-        graphics.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
-        graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
+        graphics.SmoothingMode = SmoothingMode.AntiAlias;
+        graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
+        graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
+        graphics.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
         // The bitmap starts transparent so the rounded corners and shadows blend over the
         // wallpaper behind.
         graphics.Clear(Color.Transparent);
@@ -533,7 +538,7 @@ internal static partial class DayNightWallpaperComposer
     }
 
     private static string BuildTravelAdvisoryBubbleCacheKey(
-        WorldWatch.Settings.OverlayWindowLayoutResult overlayLayout,
+        OverlayWindowLayoutResult overlayLayout,
         Size bubbleSize)
     {
         var riskLayout = overlayLayout.RiskLayout;
@@ -543,7 +548,7 @@ internal static partial class DayNightWallpaperComposer
             return $"risk-window|{DayNightBlendVersion}|no-layout|{bubbleSize.Width}x{bubbleSize.Height}";
         }
 
-        var builder = new System.Text.StringBuilder();
+        var builder = new StringBuilder();
         builder.Append("risk-window|")
             .Append(DayNightBlendVersion)
             .Append('|')

@@ -1,5 +1,9 @@
+using System.Buffers;
 using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
 using System.Globalization;
+using System.Runtime.InteropServices;
 using WorldWatch.Settings;
 
 namespace WorldWatch.WallpaperHost;
@@ -542,11 +546,11 @@ internal static partial class DayNightWallpaperComposer
         return parsedDate.ToString("M/d", CultureInfo.InvariantCulture);
     }
 
-    private static System.Drawing.Drawing2D.GraphicsPath BuildRoundedRectanglePath(
+    private static GraphicsPath BuildRoundedRectanglePath(
         Rectangle bounds,
         int radius)
     {
-        var path = new System.Drawing.Drawing2D.GraphicsPath();
+        var path = new GraphicsPath();
         // A zero or negative radius gives a plain rectangle.
         if (radius <= 0)
         {
@@ -689,9 +693,9 @@ internal static partial class DayNightWallpaperComposer
     private static void BlendImages(Bitmap light, Bitmap dark, Bitmap output, float[] opacities)
     {
         var rect = new Rectangle(0, 0, output.Width, output.Height);
-        var lightData = light.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
-        var darkData = dark.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
-        var outputData = output.LockBits(rect, System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
+        var lightData = light.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format32bppPArgb);
+        var darkData = dark.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format32bppPArgb);
+        var outputData = output.LockBits(rect, ImageLockMode.WriteOnly, PixelFormat.Format32bppPArgb);
 
         try
         {
@@ -700,17 +704,17 @@ internal static partial class DayNightWallpaperComposer
             // dark must already match the output size and be 32bpp PArgb, or the copies read past
             // their bounds.
             var bufferLength = stride * output.Height;
-            var lightBuffer = System.Buffers.ArrayPool<byte>.Shared.Rent(bufferLength);
-            var darkBuffer = System.Buffers.ArrayPool<byte>.Shared.Rent(bufferLength);
-            var outputBuffer = System.Buffers.ArrayPool<byte>.Shared.Rent(bufferLength);
+            var lightBuffer = ArrayPool<byte>.Shared.Rent(bufferLength);
+            var darkBuffer = ArrayPool<byte>.Shared.Rent(bufferLength);
+            var outputBuffer = ArrayPool<byte>.Shared.Rent(bufferLength);
 
             try
             {
                 // Work on managed copies so the per-pixel loop is plain array indexing. The pooled
                 // arrays may be longer than bufferLength; only the first bufferLength bytes are
                 // used.
-                System.Runtime.InteropServices.Marshal.Copy(lightData.Scan0, lightBuffer, 0, bufferLength);
-                System.Runtime.InteropServices.Marshal.Copy(darkData.Scan0, darkBuffer, 0, bufferLength);
+                Marshal.Copy(lightData.Scan0, lightBuffer, 0, bufferLength);
+                Marshal.Copy(darkData.Scan0, darkBuffer, 0, bufferLength);
 
                 for (var y = 0; y < output.Height; y++)
                 {
@@ -748,13 +752,13 @@ internal static partial class DayNightWallpaperComposer
                     }
                 }
 
-                System.Runtime.InteropServices.Marshal.Copy(outputBuffer, 0, outputData.Scan0, bufferLength);
+                Marshal.Copy(outputBuffer, 0, outputData.Scan0, bufferLength);
             }
             finally
             {
-                System.Buffers.ArrayPool<byte>.Shared.Return(outputBuffer);
-                System.Buffers.ArrayPool<byte>.Shared.Return(darkBuffer);
-                System.Buffers.ArrayPool<byte>.Shared.Return(lightBuffer);
+                ArrayPool<byte>.Shared.Return(outputBuffer);
+                ArrayPool<byte>.Shared.Return(darkBuffer);
+                ArrayPool<byte>.Shared.Return(lightBuffer);
             }
         }
         finally
@@ -859,12 +863,12 @@ internal static partial class DayNightWallpaperComposer
 
     private static Bitmap NormalizeToArgb(Bitmap source)
     {
-        if (source.PixelFormat == System.Drawing.Imaging.PixelFormat.Format32bppPArgb)
+        if (source.PixelFormat == PixelFormat.Format32bppPArgb)
         {
             return source;
         }
 
-        var converted = new Bitmap(source.Width, source.Height, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
+        var converted = new Bitmap(source.Width, source.Height, PixelFormat.Format32bppPArgb);
         using var graphics = Graphics.FromImage(converted);
         graphics.DrawImage(source, 0, 0, source.Width, source.Height);
         // The source bitmap is disposed when it is converted. Callers must use only the returned

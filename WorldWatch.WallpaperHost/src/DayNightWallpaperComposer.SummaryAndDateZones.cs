@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Drawing.Text;
 using System.Drawing.Drawing2D;
+using System.Globalization;
 using WorldWatch.Diagnostics;
 using WorldWatch.Data;
 using WorldWatch.Settings;
@@ -286,8 +287,8 @@ internal static partial class DayNightWallpaperComposer
                     ParsedDate: DateTime.TryParseExact(
                         localDateKey,
                         "yyyy-MM-dd",
-                        global::System.Globalization.CultureInfo.InvariantCulture,
-                        global::System.Globalization.DateTimeStyles.None,
+                        CultureInfo.InvariantCulture,
+                        DateTimeStyles.None,
                         out DateTime parsedDate)
                         ? parsedDate.Date
                         : (DateTime?)null))

@@ -1,5 +1,6 @@
 using System.IO.Pipes;
 using System.Text;
+using WorldWatch.Settings;
 
 namespace WorldWatch.WallpaperHost;
 
@@ -29,7 +30,7 @@ public sealed class HostControlPipeServer : IDisposable
         {
             try
             {
-                var server = new NamedPipeServerStream(WorldWatch.Settings.HostControlCommands.PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                var server = new NamedPipeServerStream(HostControlCommands.PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 using (cancellationToken.Register(server.Dispose)) await server.WaitForConnectionAsync(cancellationToken);
                 _ = Task.Run(() => ProcessConnectionAsync(server, cancellationToken), cancellationToken);
             }
