@@ -520,8 +520,8 @@ namespace WorldWatch.WallpaperHost
             // The access time is refreshed on every lookup, not only on creation. Pruning can then
             // tell recently drawn panels from stale ones.
             RenderedOverlayPanelBitmapAccessTicks[cacheKey] = DateTime.UtcNow.Ticks;
-            // The current key is passed in, presumably so pruning does not remove the bitmap just
-            // fetched and about to be returned.
+            // The current key is passed in, so pruning does not remove the bitmap just fetched and
+            // about to be returned.
             PruneRenderedOverlayPanelBitmapCache(cacheKey);
 
             return bitmap;

@@ -541,7 +541,7 @@ internal static partial class DayNightWallpaperComposer
 
     private static DateTime ResolveBaseBackgroundTimestamp(DateTime roundedUtc)
     {
-        long bucketTicks = CityBarOnlyBackgroundReuseInterval.Ticks;
+        long bucketTicks = BaseBackgroundReuseInterval.Ticks;
         // Floors to the start of the reuse interval. With a 5-minute interval, 12:34 becomes
         // 12:30, so every render in that bucket shares one background.
         return new DateTime(roundedUtc.Ticks - (roundedUtc.Ticks % bucketTicks), DateTimeKind.Utc);

@@ -78,7 +78,7 @@ internal static partial class DayNightWallpaperComposer
     private static readonly TimeSpan DawnEnd = TimeSpan.FromHours(7);
     private static readonly TimeSpan DuskStart = TimeSpan.FromHours(17);
     private static readonly TimeSpan DuskEnd = TimeSpan.FromHours(19);
-    private static readonly TimeSpan CityBarOnlyBackgroundReuseInterval = TimeSpan.FromMinutes(5);
+    private static readonly TimeSpan BaseBackgroundReuseInterval = TimeSpan.FromMinutes(5);
 
     private static readonly ConcurrentDictionary<string, Bitmap> RenderedOverlayPanelBitmapCache = new(StringComparer.Ordinal);
     private static readonly ConcurrentDictionary<string, long> RenderedOverlayPanelBitmapAccessTicks = new(StringComparer.Ordinal);
