@@ -685,10 +685,10 @@ internal static partial class DayNightWallpaperComposer
                 currentDayIndex));
         }
 
-        var layout = ClockBarLayoutMetricsResolver.Resolve(resolvedWindowSizeMode, overlayUiScale);
-        // Font sizes are held to a minimum of 8 pixels whatever the layout resolves.
-        var cityFontSize = Math.Max(8f, layout.CityTextSize);
-        var timeFontSize = Math.Max(8f, layout.TimeTextSize);
+        var metrics = ClockBarLayoutMetricsResolver.Resolve(resolvedWindowSizeMode, overlayUiScale);
+        // Font sizes are held to a minimum of 8 pixels whatever the metrics resolve to.
+        var cityFontSize = Math.Max(8f, metrics.CityTextSize);
+        var timeFontSize = Math.Max(8f, metrics.TimeTextSize);
 
         using var cityFont = new Font("Segoe UI", cityFontSize, FontStyle.Bold, GraphicsUnit.Pixel);
         using var timeFont = new Font("Segoe UI", timeFontSize, FontStyle.Bold, GraphicsUnit.Pixel);
@@ -700,7 +700,7 @@ internal static partial class DayNightWallpaperComposer
             resolvedWindowSizeMode,
             clockBarEntries,
             clockBarDateMarkers,
-            layout,
+            metrics,
             cityFont,
             timeFont);
 
