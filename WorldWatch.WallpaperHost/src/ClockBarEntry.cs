@@ -1,9 +1,4 @@
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Security.Cryptography;
-using System.Windows.Forms;
-using WorldWatch.Diagnostics;
-using WorldWatch.Settings;
 
 namespace WorldWatch.WallpaperHost;
 

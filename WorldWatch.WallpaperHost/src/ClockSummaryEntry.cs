@@ -1,5 +1,3 @@
-using WorldWatch.Settings;
-
 namespace WorldWatch.WallpaperHost;
 
 /// <summary>

@@ -1,5 +1,4 @@
 using System.Drawing;
-using System.Drawing.Text;
 using WorldWatch.Settings;
 
 namespace WorldWatch.WallpaperHost;

@@ -1,9 +1,3 @@
-using System.Drawing.Imaging;
-using System.Security.Cryptography;
-using WorldWatch.Data;
-using WorldWatch.Diagnostics;
-using WorldWatch.Settings;
-
 namespace WorldWatch.WallpaperHost;
 
 /// <summary>

@@ -1,8 +1,3 @@
-using WorldWatch.Settings;
-using System.Net.Http;
-using System.Text.Json;
-using WorldWatch.Diagnostics;
-
 namespace WorldWatch.WallpaperHost;
 
 /// <summary>
