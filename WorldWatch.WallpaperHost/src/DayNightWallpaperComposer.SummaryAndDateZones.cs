@@ -35,7 +35,7 @@ internal static partial class DayNightWallpaperComposer
         int columnGap)
     {
         int horizontalPadding = OverlayWindowLayoutResolver.GetClockSummaryOverlayInnerPadding(windowSizeMode, overlayUiScale);
-        int verticalPadding = OverlayWindowLayoutResolver.GetClockSummaryOverlayTopPadding(windowSizeMode, overlayUiScale);
+        int topPadding = OverlayWindowLayoutResolver.GetClockSummaryOverlayTopPadding(windowSizeMode, overlayUiScale);
         int bottomPadding = OverlayWindowLayoutResolver.GetClockSummaryOverlayBottomPadding(windowSizeMode, overlayUiScale);
         float dividerTopSpacing = OverlayWindowLayoutResolver.GetClockSummaryOverlayDividerTopSpacing(windowSizeMode, overlayUiScale);
         float dividerBottomSpacing = OverlayWindowLayoutResolver.GetClockSummaryOverlayDividerBottomSpacing(windowSizeMode, overlayUiScale);
@@ -56,7 +56,7 @@ internal static partial class DayNightWallpaperComposer
             innerPadding: horizontalPadding,
             dividerTopSpacing: dividerTopSpacing,
             dividerBottomSpacing: dividerBottomSpacing,
-            topPadding: verticalPadding,
+            topPadding: topPadding,
             bottomPadding: bottomPadding,
             headerMinGap: OverlayPanelHeaderMinGap,
             dividerInset: OverlayPanelDividerInset,
@@ -94,7 +94,7 @@ internal static partial class DayNightWallpaperComposer
         {
             // The reference day text is vertically centred against the title, because the day font
             // may be smaller.
-            float referenceDayTop = bubbleRect.Top + verticalPadding + Math.Max(0f, (MeasureTextHeight(graphics, titleText, titleFont) - MeasureTextHeight(graphics, referenceDayText, dayFont)) / 2f);
+            float referenceDayTop = bubbleRect.Top + topPadding + Math.Max(0f, (MeasureTextHeight(graphics, titleText, titleFont) - MeasureTextHeight(graphics, referenceDayText, dayFont)) / 2f);
             float referenceDayLeft = dayColumnLeft + dayColumnWidth - MeasureTextWidth(graphics, referenceDayText, dayFont);
             DrawShadowedText(graphics, referenceDayText, dayFont, primaryDateBrush, shadowBrush, referenceDayLeft, referenceDayTop);
         }
@@ -102,7 +102,7 @@ internal static partial class DayNightWallpaperComposer
         if (!string.IsNullOrWhiteSpace(referenceTimeText))
         {
             float referenceTimeLeft = timeColumnLeft + timeColumnWidth - MeasureTextWidth(graphics, referenceTimeText, timeFont);
-            DrawShadowedText(graphics, referenceTimeText, timeFont, bodyBrush, shadowBrush, referenceTimeLeft, bubbleRect.Top + verticalPadding);
+            DrawShadowedText(graphics, referenceTimeText, timeFont, bodyBrush, shadowBrush, referenceTimeLeft, bubbleRect.Top + topPadding);
         }
 
         int rowTop = layout.ContentTop;
