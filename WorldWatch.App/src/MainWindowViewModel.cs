@@ -52,8 +52,8 @@ namespace WorldWatch.App
         /// The single source for which clock window is shown; its setter rewrites the two show
         /// flags below and forces any value other than "city" to "summary".
         /// </summary>
-        private string _clockDisplayMode = "summary"; // C9-FIX-13: "city" or "summary", default summary only
-        private bool _showClockSummaryWindow = true; // C9-FIX-13: guard flag for ShowClockSummaryWindow settings property
+        private string _clockDisplayMode = "summary"; // "city" or "summary", default summary only
+        private bool _showClockSummaryWindow = true; // guard flag for ShowClockSummaryWindow settings property
         private bool _launchWallpaperAtSignIn;
         private bool _showClockCityWindows = false;
         private bool _showFxWindow = true;
@@ -294,7 +294,7 @@ namespace WorldWatch.App
                     return;
                 }
 
-                // WR-UI-FIX-30: notify type-safe FX display-state properties directly;
+                // Notify type-safe FX display-state properties directly;
                 // the ON/OFF radio visual state must reflect ShowFxWindow, not placement target.
                 NotifyPropertyChanged(nameof(IsFxWindowEnabled));
                 NotifyPropertyChanged(nameof(IsFxWindowDisabled));
@@ -428,12 +428,12 @@ namespace WorldWatch.App
         public string FxDisplayOffText => Text.FxDisplayOff;
         public string ShowTravelAdvisoryLabelText => Text.ShowTravelAdvisoryLabel;
         public string ShowTravelAdvisoryHintText => Text.ShowTravelAdvisoryHint;
-        // C9-FIX-11-B: AutoStart section TextBlock bindings
+        // AutoStart section TextBlock bindings
         public string AutoStartPanelTitleText => Text.AutoStartPanelTitle;
         public string AutoStartPanelHintText => Text.AutoStartPanelHint;
         public string AutoStartPanelOnText => Text.AutoStartPanelOn;
         public string AutoStartPanelOffText => Text.AutoStartPanelOff;
-        // C9-FIX-12: License panel text bindings
+        // License panel text bindings
         public string LicensePanelTitleText => Text.LicensePanelTitle;
         public string LicensePanelHintText => Text.LicensePanelHint;
         /// <summary>
@@ -487,7 +487,7 @@ namespace WorldWatch.App
         public string SaveButtonText => Text.SaveButton;
         public string StartButtonText => Text.StartButton;
         public string StopButtonText => Text.StopButton;
-        // C9-FIX-7: Credits section bindings
+        // Credits section bindings
         public string CreditsHeaderText => Text.CreditsHeader;
         public string MapCreditText => Text.MapCreditText;
         public string SafetyCreditText => Text.SafetyCreditText;
@@ -507,8 +507,8 @@ namespace WorldWatch.App
         public int SelectedClockCityCount => _clockCities.Count(city => city.Enabled);
         public int SelectedAdditionalClockCityCount => _clockCities.Count(city => city.Enabled && !city.IsFixed);
 
-        // C8+H6: Section visibility values for WinUI DataTemplate bindings.
-        // H6 DIAGNOSIS: Visibility must be Microsoft.UI.Xaml.Visibility.
+        // Section visibility values for WinUI DataTemplate bindings.
+        // Visibility must be Microsoft.UI.Xaml.Visibility.
         public Visibility GeneralSectionVisibility =>
             SelectedSection == SettingsSection.General ? Visibility.Visible : Visibility.Collapsed;
         /// <summary>
@@ -523,17 +523,16 @@ namespace WorldWatch.App
                 ? Visibility.Visible : Visibility.Collapsed;
 
         /// <summary>
-        /// C8 helper: true when language is Japanese.
+        /// True when language is Japanese.
         /// </summary>
         public bool IsJapaneseLanguage =>
             string.Equals(Language, "ja", StringComparison.OrdinalIgnoreCase);
 
         /// <summary>
-        /// C8 helper: true when language is English.
+        /// True when language is English.
         /// </summary>
         public bool IsEnglishLanguage =>
             string.Equals(Language, "en", StringComparison.OrdinalIgnoreCase);
-        // WR-SMALL-UI-LICENSE-FIX-07C
         public bool IsLimitedMode => _isLimitedMode;
         /// <summary>
         /// The inverse of the limited flag. Nearly every editing and placement flag below derives
@@ -544,13 +543,13 @@ namespace WorldWatch.App
         public bool IsRiskMapSectionAvailable => !_isLimitedMode;
 
         /// <summary>
-        /// C9-FIX-10: True when ClockDisplayMode is "city" — show per-city clock windows.
+        /// True when ClockDisplayMode is "city" — show per-city clock windows.
         /// </summary>
         public bool IsCityClockDisplayMode =>
             string.Equals(ClockDisplayMode, "city", StringComparison.OrdinalIgnoreCase);
 
         /// <summary>
-        /// C9-FIX-10: True when ClockDisplayMode is "summary" — show the summary clock only.
+        /// True when ClockDisplayMode is "summary" — show the summary clock only.
         /// </summary>
         public bool IsSummaryClockDisplayMode =>
             string.Equals(ClockDisplayMode, "summary", StringComparison.OrdinalIgnoreCase);
@@ -561,22 +560,22 @@ namespace WorldWatch.App
         public bool IsLargeWindowSizeMode =>
             string.Equals(ClockCityWindowSizeMode, "large", StringComparison.OrdinalIgnoreCase);
 
-        // WR-BIGSIZE-FIX-18: compact FX panel setting display properties.
+        // Compact FX panel setting display properties.
         public bool IsFxWindowEnabled => IsFullMode && ShowFxWindow;
 
         public bool IsFxWindowDisabled => !IsFxWindowEnabled;
 
         /// <summary>
-        /// C9-FIX-11-B: True when LaunchWallpaperAtSignIn is true — auto-start ON.
+        /// True when LaunchWallpaperAtSignIn is true — auto-start ON.
         /// </summary>
         public bool IsAutoStartEnabled => LaunchWallpaperAtSignIn;
 
         /// <summary>
-        /// C9-FIX-11-B: True when LaunchWallpaperAtSignIn is false — auto-start OFF.
+        /// True when LaunchWallpaperAtSignIn is false — auto-start OFF.
         /// </summary>
         public bool IsAutoStartDisabled => !LaunchWallpaperAtSignIn;
 
-        // WR-GENERAL-UI-FIX-23: explicit risk display radio properties avoid WinUI
+        // Explicit risk display radio properties avoid WinUI
         // RadioButton.IsChecked numeric mapping failures for RiskDisplayMode changes.
         public bool IsRiskDisplayPaintOnlyAvailable => IsFullMode;
 
@@ -615,11 +614,11 @@ namespace WorldWatch.App
         public bool IsClockRollbackDetected => _isClockRollbackDetected;
         public string LicenseReasonCode => _licenseReasonCode;
 
-        /// <summary>C9-FIX-10: Select General section (called by NavButton_Click).</summary>
+        /// <summary>Select General section (called by the section tab handlers).</summary>
         public void SelectGeneralSection() => SelectedSection = SettingsSection.General;
-        /// <summary>C9-FIX-10: Select Clock section (called by NavButton_Click).</summary>
+        /// <summary>Select Clock section (called by the section tab handlers).</summary>
         public void SelectClockSection() => SelectedSection = IsClockSectionAvailable ? SettingsSection.Clock : SettingsSection.General;
-        /// <summary>C9-FIX-10: Select RiskMap section (called by NavButton_Click).</summary>
+        /// <summary>Select RiskMap section (called by the section tab handlers).</summary>
         public void SelectRiskMapSection() => SelectedSection = IsRiskMapSectionAvailable ? SettingsSection.RiskMap : SettingsSection.General;
         /// <summary>
         /// Order matters. Language is set first, so the city names and time cultures that
@@ -658,7 +657,7 @@ namespace WorldWatch.App
             settings.TimeFormat = "24h";
             settings.ShowSeconds = false;
             settings.LaunchWallpaperAtSignIn = LaunchWallpaperAtSignIn;
-            // C9-FIX-13: derive flags from single ClockDisplayMode source of truth
+            // Derive flags from single ClockDisplayMode source of truth
             // Default (summary): ShowClockSummaryWindow=true, ShowClockCityWindows=false
             settings.ShowClockCityWindows = string.Equals(ClockDisplayMode, "city", StringComparison.OrdinalIgnoreCase);
             // The summary flag is always the negation of the city flag, so ShowClock below always
@@ -1567,7 +1566,7 @@ namespace WorldWatch.App
                 ? ConvertPreviewWorkAnchorToOuter(normalizedPreviewAnchor)
                 : normalizedPreviewAnchor;
 
-            // Issue#5: preview-side D&D must also follow the core rule:
+            // Preview-side D&D must also follow the core rule:
             // Clock/FX/Risk are free-floating windows and must push each other
             // away, while the top city clock bar is a fixed obstacle.
             if (target != WindowPlacementTarget.ClockBar)
