@@ -403,8 +403,8 @@ namespace WorldWatch.App
         public string ShowClockSummaryWindowLabelText => Text.ShowClockSummaryWindowLabel;
         public string ClockCityWindowSizeLabelText => Text.ClockCityWindowSizeLabel;
         public string ClockCityWindowSizeHintText => Text.ClockCityWindowSizeHint;
-        public string ClockCityWindowSizeSmallText => Text.ClockCityWindowSizeOriginal;
-        public string ClockCityWindowSizeLargeText => Text.ClockCityWindowSizeCurrent;
+        public string ClockCityWindowSizeSmallText => Text.ClockCityWindowSizeSmall;
+        public string ClockCityWindowSizeLargeText => Text.ClockCityWindowSizeLarge;
         public string ClockCitiesLabelText => Text.ClockCitiesLabel;
         public string ClockCitiesHintText => Text.ClockCitiesHint;
         /// <summary>

@@ -283,15 +283,15 @@ public static class UiTextCatalog
     }
 
     /// <summary>
-    /// The key "small" is paired with ClockCityWindowSizeOriginal and "large" with
-    /// ClockCityWindowSizeCurrent. Renaming either side must keep this pairing, or the size labels
+    /// The key "small" is paired with ClockCityWindowSizeSmall and "large" with
+    /// ClockCityWindowSizeLarge. Renaming either side must keep this pairing, or the size labels
     /// end up swapped.
     /// </summary>
     public static ReadOnlyCollection<SelectionOption> CreateClockCityWindowSizeOptions(UiTextSet text)
     {
         return new ReadOnlyCollection<SelectionOption>([
-            new SelectionOption("small", text.ClockCityWindowSizeOriginal),
-            new SelectionOption("large", text.ClockCityWindowSizeCurrent)
+            new SelectionOption("small", text.ClockCityWindowSizeSmall),
+            new SelectionOption("large", text.ClockCityWindowSizeLarge)
         ]);
     }
 
