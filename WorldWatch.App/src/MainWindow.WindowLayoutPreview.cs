@@ -19,7 +19,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Windows.Foundation;
 using WorldWatch.Settings;
-using SystemIOFile = System.IO.File;
 
 namespace WorldWatch.App;
 
@@ -217,7 +216,7 @@ public sealed partial class MainWindow : Window
         _windowLayoutPreviewBlocks.Clear();
         _windowLayoutPreviewItemsByTarget.Clear();
 
-        if (SystemIOFile.Exists(mapPath))
+        if (File.Exists(mapPath))
         {
             // Decodes at the viewport's size rounded to whole pixels, at least 1. For example, a
             // 479.6-wide viewport decodes at 480.
@@ -245,13 +244,13 @@ public sealed partial class MainWindow : Window
     private string ResolveWindowLayoutPreviewBackgroundPath()
     {
         var settingsPath = RuntimePaths.ResolveContentPath(_settings.SettingsMapPath);
-        if (SystemIOFile.Exists(settingsPath))
+        if (File.Exists(settingsPath))
         {
             return settingsPath;
         }
 
         var widgetPath = RuntimePaths.ResolveContentPath(_settings.WidgetMapPath);
-        if (SystemIOFile.Exists(widgetPath))
+        if (File.Exists(widgetPath))
         {
             return widgetPath;
         }

@@ -222,7 +222,7 @@ public sealed partial class MainWindow : Window
         {
             // The icon is looked up next to the application binaries. If the file is missing, the
             // default icon is kept without any warning.
-            var iconPath = global::System.IO.Path.Combine(global::System.AppContext.BaseDirectory, WindowIconFileName);
+            var iconPath = Path.Combine(AppContext.BaseDirectory, WindowIconFileName);
             if (!File.Exists(iconPath))
             {
                 return;
