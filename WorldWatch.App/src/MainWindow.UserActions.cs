@@ -31,7 +31,6 @@ using WinRT.Interop;
 using WorldWatch.Diagnostics;
 using WorldWatch.Settings;
 using WorldWatch.Data;
-using SettingsViewModel = WorldWatch.App.MainWindowViewModel;
 
 namespace WorldWatch.App;
 
@@ -926,80 +925,80 @@ public sealed partial class MainWindow : Window
         object? sender,
         PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(SettingsViewModel.WindowTitle))
+        if (e.PropertyName == nameof(MainWindowViewModel.WindowTitle))
         {
             ApplyWindowText();
         }
 
-        if (e.PropertyName == nameof(SettingsViewModel.SelectedSection) ||
-            e.PropertyName == nameof(SettingsViewModel.IsJapaneseLanguage) ||
-            e.PropertyName == nameof(SettingsViewModel.IsEnglishLanguage) ||
-            e.PropertyName == nameof(SettingsViewModel.IsClockSectionAvailable) ||
-            e.PropertyName == nameof(SettingsViewModel.IsRiskMapSectionAvailable))
+        if (e.PropertyName == nameof(MainWindowViewModel.SelectedSection) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsJapaneseLanguage) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsEnglishLanguage) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsClockSectionAvailable) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsRiskMapSectionAvailable))
         {
             ApplySectionButtonStates();
         }
 
-        if (e.PropertyName == nameof(SettingsViewModel.SelectedSection) ||
-            e.PropertyName == nameof(SettingsViewModel.IsCityClockDisplayMode) ||
-            e.PropertyName == nameof(SettingsViewModel.IsSummaryClockDisplayMode) ||
-            e.PropertyName == nameof(SettingsViewModel.IsFxWindowEnabled) ||
-            e.PropertyName == nameof(SettingsViewModel.IsFxWindowDisabled) ||
-            e.PropertyName == nameof(SettingsViewModel.IsAutoStartEnabled) ||
-            e.PropertyName == nameof(SettingsViewModel.IsAutoStartDisabled) ||
-            e.PropertyName == nameof(SettingsViewModel.IsRiskDisplayPaintOnly) ||
-            e.PropertyName == nameof(SettingsViewModel.IsRiskDisplayPaintAndWindow) ||
-            e.PropertyName == nameof(SettingsViewModel.IsRiskDisplayWindowOnly) ||
-            e.PropertyName == nameof(SettingsViewModel.IsRiskDisplayNone) ||
-            e.PropertyName == nameof(SettingsViewModel.IsSmallWindowSizeMode) ||
-            e.PropertyName == nameof(SettingsViewModel.IsLargeWindowSizeMode) ||
-            e.PropertyName == nameof(SettingsViewModel.IsLimitedMode) ||
-            e.PropertyName == nameof(SettingsViewModel.IsFullMode) ||
-            e.PropertyName == nameof(SettingsViewModel.IsJapaneseLanguage) ||
-            e.PropertyName == nameof(SettingsViewModel.IsEnglishLanguage) ||
-            e.PropertyName == nameof(SettingsViewModel.IsRiskDisplayPaintOnlyAvailable) ||
-            e.PropertyName == nameof(SettingsViewModel.IsRiskDisplayPaintAndWindowAvailable) ||
-            e.PropertyName == nameof(SettingsViewModel.IsRiskDisplayWindowOnlyAvailable) ||
-            e.PropertyName == nameof(SettingsViewModel.IsRiskDisplayNoneAvailable))
+        if (e.PropertyName == nameof(MainWindowViewModel.SelectedSection) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsCityClockDisplayMode) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsSummaryClockDisplayMode) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsFxWindowEnabled) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsFxWindowDisabled) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsAutoStartEnabled) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsAutoStartDisabled) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsRiskDisplayPaintOnly) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsRiskDisplayPaintAndWindow) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsRiskDisplayWindowOnly) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsRiskDisplayNone) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsSmallWindowSizeMode) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsLargeWindowSizeMode) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsLimitedMode) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsFullMode) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsJapaneseLanguage) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsEnglishLanguage) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsRiskDisplayPaintOnlyAvailable) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsRiskDisplayPaintAndWindowAvailable) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsRiskDisplayWindowOnlyAvailable) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsRiskDisplayNoneAvailable))
         {
             ApplySelectorButtonStates();
         }
 
         // `nameof(ViewModel.ClockSectionVisibility)` yields only the final identifier, so it
-        // matches the same string as `nameof(SettingsViewModel.ClockSectionVisibility)`.
+        // matches the same string as `nameof(MainWindowViewModel.ClockSectionVisibility)`.
         if (e.PropertyName == nameof(ViewModel.ClockSectionVisibility) ||
-            e.PropertyName == nameof(SettingsViewModel.ClockCitiesSelectionCountText) ||
-            e.PropertyName == nameof(SettingsViewModel.ClockCitiesSelectedSummaryText) ||
-            e.PropertyName == nameof(SettingsViewModel.IsLimitedMode) ||
-            e.PropertyName == nameof(SettingsViewModel.IsJapaneseLanguage) ||
-            e.PropertyName == nameof(SettingsViewModel.IsEnglishLanguage))
+            e.PropertyName == nameof(MainWindowViewModel.ClockCitiesSelectionCountText) ||
+            e.PropertyName == nameof(MainWindowViewModel.ClockCitiesSelectedSummaryText) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsLimitedMode) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsJapaneseLanguage) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsEnglishLanguage))
         {
             RequestClockCitySelectionRender();
         }
 
-        if (e.PropertyName == nameof(SettingsViewModel.WindowLayoutStateToken) ||
-            e.PropertyName == nameof(SettingsViewModel.ClockBarWindowPlacementButtonText) ||
-            e.PropertyName == nameof(SettingsViewModel.IsClockBarWindowPlacementSelected) ||
-            e.PropertyName == nameof(SettingsViewModel.ClockWindowPlacementButtonText) ||
-            e.PropertyName == nameof(SettingsViewModel.IsClockWindowPlacementSelected) ||
-            e.PropertyName == nameof(SettingsViewModel.RiskWindowPlacementButtonText) ||
-            e.PropertyName == nameof(SettingsViewModel.IsRiskWindowPlacementSelected) ||
-            e.PropertyName == nameof(SettingsViewModel.FxWindowPlacementButtonText) ||
-            e.PropertyName == nameof(SettingsViewModel.IsFxWindowPlacementSelected) ||
-            e.PropertyName == nameof(SettingsViewModel.ClockBarWindowPlacementText) ||
-            e.PropertyName == nameof(SettingsViewModel.CurrentWindowPlacementStatusText) ||
-            e.PropertyName == nameof(SettingsViewModel.ClockWindowPlacementText) ||
-            e.PropertyName == nameof(SettingsViewModel.RiskWindowPlacementText) ||
-            e.PropertyName == nameof(SettingsViewModel.WindowLayoutHeadingText) ||
-            e.PropertyName == nameof(SettingsViewModel.ClockCityWindowSizeMode) ||
-            e.PropertyName == nameof(SettingsViewModel.FxWindowPlacementText) ||
-            e.PropertyName == nameof(SettingsViewModel.IsSmallWindowSizeMode) ||
-            e.PropertyName == nameof(SettingsViewModel.IsLargeWindowSizeMode) ||
-            e.PropertyName == nameof(SettingsViewModel.WindowLayoutHintText) ||
-            e.PropertyName == nameof(SettingsViewModel.IsLimitedMode) ||
-            e.PropertyName == nameof(SettingsViewModel.IsFullMode) ||
-            e.PropertyName == nameof(SettingsViewModel.IsJapaneseLanguage) ||
-            e.PropertyName == nameof(SettingsViewModel.IsEnglishLanguage))
+        if (e.PropertyName == nameof(MainWindowViewModel.WindowLayoutStateToken) ||
+            e.PropertyName == nameof(MainWindowViewModel.ClockBarWindowPlacementButtonText) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsClockBarWindowPlacementSelected) ||
+            e.PropertyName == nameof(MainWindowViewModel.ClockWindowPlacementButtonText) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsClockWindowPlacementSelected) ||
+            e.PropertyName == nameof(MainWindowViewModel.RiskWindowPlacementButtonText) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsRiskWindowPlacementSelected) ||
+            e.PropertyName == nameof(MainWindowViewModel.FxWindowPlacementButtonText) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsFxWindowPlacementSelected) ||
+            e.PropertyName == nameof(MainWindowViewModel.ClockBarWindowPlacementText) ||
+            e.PropertyName == nameof(MainWindowViewModel.CurrentWindowPlacementStatusText) ||
+            e.PropertyName == nameof(MainWindowViewModel.ClockWindowPlacementText) ||
+            e.PropertyName == nameof(MainWindowViewModel.RiskWindowPlacementText) ||
+            e.PropertyName == nameof(MainWindowViewModel.WindowLayoutHeadingText) ||
+            e.PropertyName == nameof(MainWindowViewModel.ClockCityWindowSizeMode) ||
+            e.PropertyName == nameof(MainWindowViewModel.FxWindowPlacementText) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsSmallWindowSizeMode) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsLargeWindowSizeMode) ||
+            e.PropertyName == nameof(MainWindowViewModel.WindowLayoutHintText) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsLimitedMode) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsFullMode) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsJapaneseLanguage) ||
+            e.PropertyName == nameof(MainWindowViewModel.IsEnglishLanguage))
         {
             // Button styles are applied at once, while the preview re-render is queued and
             // coalesced.
