@@ -251,11 +251,10 @@ public sealed partial class MainWindow : Window
 
         // For the targets that reach this point, padding is 8 pixels on each side and 6 pixels on
         // top and bottom.
-        double cornerRadius = WindowLayoutPreviewFloatingCornerRadius;
         block.Padding = item.Target == WindowPlacementTarget.ClockBar
             ? new Thickness(8, 3, 8, 3)
             : new Thickness(8, 6, 8, 6);
-        block.CornerRadius = new CornerRadius(cornerRadius);
+        block.CornerRadius = new CornerRadius(WindowLayoutPreviewFloatingCornerRadius);
         block.Width = item.Rect.Width;
         block.Height = item.Rect.Height;
         // Hover wins over selection, and an item that is neither hovered nor active gets the

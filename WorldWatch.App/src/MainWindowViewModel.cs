@@ -1038,11 +1038,10 @@ namespace WorldWatch.App
             // The local time comes from the city's Windows time zone id, with the stored UTC
             // offset passed alongside, and is evaluated at the current UTC instant.
             var localTime = ClockTimeResolver.GetLocalTime(DateTime.UtcNow, windowsTimeZoneId, utcOffsetHours);
-            var format = "HH:mm";
             // A fixed 24-hour "HH:mm" pattern is used; only the culture switches, ja-JP for "ja"
             // and en-US for everything else.
             return localTime.ToString(
-                format,
+                "HH:mm",
                 string.Equals(Language, "ja", StringComparison.OrdinalIgnoreCase)
                     ? CultureInfo.GetCultureInfo("ja-JP")
                     : CultureInfo.GetCultureInfo("en-US"));
