@@ -520,7 +520,7 @@ public sealed partial class MainWindow : Window
                 isChipSelected ? "SegmentedSelectorActiveForegroundBrush" : "SegmentedSelectorInactiveForegroundBrush",
                 isChipSelected ? SegmentedSelectorActiveForegroundColor : SegmentedSelectorInactiveForegroundColor);
         var chipPadding = new Thickness(padding.Left, 4, padding.Right, 4);
-        var backgroundAlpha = (byte)170;
+        var inapplicableAlpha = (byte)170;
 
         // The visible chip is a Border inside a transparent, borderless button, so the button
         // handles clicks and pointer events while the chip draws the look.
@@ -529,10 +529,10 @@ public sealed partial class MainWindow : Window
             Margin = new Thickness(0, 1, 0, 1),
             Background = new Microsoft.UI.Xaml.Media.SolidColorBrush(ApplyAlpha(
                 backgroundColor,
-                isApplicable ? (byte)255 : backgroundAlpha)),
+                isApplicable ? (byte)255 : inapplicableAlpha)),
             BorderBrush = new Microsoft.UI.Xaml.Media.SolidColorBrush(ApplyAlpha(
                 borderColor,
-                isApplicable ? (byte)255 : backgroundAlpha)),
+                isApplicable ? (byte)255 : inapplicableAlpha)),
             BorderThickness = isChipSelected ? new Thickness(2) : new Thickness(1),
             CornerRadius = new CornerRadius(11),
             MinHeight = 38,
