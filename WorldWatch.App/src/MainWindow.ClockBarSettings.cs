@@ -454,8 +454,8 @@ public sealed partial class MainWindow : Window
         double availableHeight = Math.Max(1d, item.Rect.Height - padding.Top - padding.Bottom);
         double availableWidth = Math.Max(1d, item.Rect.Width - padding.Left - padding.Right);
         // Shares the height evenly between lines and keeps 88% of each share. The result is never
-        // below WindowLayoutPreviewFloatingCornerRadius.
-        double heightFont = Math.Max(WindowLayoutPreviewFloatingCornerRadius, (availableHeight / lineCount) * 0.88d);
+        // below WindowLayoutPreviewMinFontSize.
+        double heightFont = Math.Max(WindowLayoutPreviewMinFontSize, (availableHeight / lineCount) * 0.88d);
         // Risk, Clock and every other target each have their own width estimate per character,
         // with a larger value when the label has characters counted by hasCjk.
         double estimatedCharWidthMultiplier = item.Target == WindowPlacementTarget.Risk
@@ -463,7 +463,7 @@ public sealed partial class MainWindow : Window
             : item.Target == WindowPlacementTarget.Clock
                 ? hasCjk ? 1.28d : 0.94d
                 : hasCjk ? 1.20d : 0.90d;
-        double widthFont = Math.Max(WindowLayoutPreviewFloatingCornerRadius, availableWidth / Math.Max(1d, maxCharsPerLine * estimatedCharWidthMultiplier));
+        double widthFont = Math.Max(WindowLayoutPreviewMinFontSize, availableWidth / Math.Max(1d, maxCharsPerLine * estimatedCharWidthMultiplier));
         double maxFontSize = item.Target switch
         {
             WindowPlacementTarget.Risk => 17d,
@@ -474,10 +474,10 @@ public sealed partial class MainWindow : Window
         };
 
         // The smaller of the height and width fits is taken, then capped at the target's maximum
-        // and held at or above WindowLayoutPreviewFloatingCornerRadius.
+        // and held at or above WindowLayoutPreviewMinFontSize.
         return Math.Clamp(
             Math.Min(maxFontSize, Math.Min(heightFont, widthFont)),
-            WindowLayoutPreviewFloatingCornerRadius,
+            WindowLayoutPreviewMinFontSize,
             maxFontSize);
     }
 

@@ -46,6 +46,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private const double WindowLayoutPreviewBaseHeight = WindowLayoutPreviewBaseWidth * 9d / 16d;
     private const double WindowLayoutPreviewFloatingCornerRadius = 10d;
+    private const double WindowLayoutPreviewMinFontSize = 10d;
     private const double SettingsPreviewMapHorizontalTrimRatio = 0d;
 
     private readonly IAppLogger _logger;
