@@ -4,7 +4,7 @@
 namespace WorldWatch.App;
 
 /// <summary>
-/// Keys for search-bar status strings.
+/// Keys for the settings window's status line (StatusMessage).
 /// </summary>
 public enum StatusMessageKey
 {

@@ -3,7 +3,7 @@
  */
 namespace WorldWatch.App;
 
-/// <summary>Which webview’s work area to look up for remembered bottom-left position.</summary>
+/// <summary>Which overlay window the layout preview and the placement buttons move.</summary>
 public enum WindowPlacementTarget
 {
     Fx,
