@@ -529,8 +529,7 @@ internal static partial class DayNightWallpaperComposer
             builder.Append(MofaRiskPaintCache.GetGeoJsonFingerprint());
         }
 
-        // The lowercase hex SHA-256 is cut to its first 16 characters.
-        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(builder.ToString()))).ToLowerInvariant()[..16];
+        return BuildHashKey(builder.ToString());
     }
 
     private static DateTime RoundRenderTimestamp(DateTime utcNow)
